@@ -1,0 +1,21 @@
+using System.Text.Json.Serialization;
+
+namespace Hub;
+
+internal enum ProjectKind
+{
+    Flash,
+    Web,
+}
+
+/// <summary>
+/// Unknown comes first, so it is the default value of this enum.
+/// </summary>
+internal enum ServerAccess
+{
+    Unknown,
+    Open,
+    TesterTechnical,
+    Technical,
+    Closed,
+}

@@ -1,0 +1,6 @@
+namespace Hub.Wpf
+{
+    public partial class MainWindow
+    {
+    }
+}
