@@ -19,7 +19,28 @@ internal static class ClientInfoClient
         {
             PropertyNameCaseInsensitive = true
         };
-        return JsonSerializer.Deserialize<ClientInfoResponse>(json, options) ?? new ClientInfoResponse();
+        var info = JsonSerializer.Deserialize<ClientInfoResponse>(json, options) ?? new ClientInfoResponse();
+        HubServices.Apply(info.Hub);
+        return info;
+    }
+
+    /// <summary>
+    /// Tries up to <paramref name="attempts"/> times, pausing one second more after each failure;
+    /// the last failure reaches the caller.
+    /// </summary>
+    public static async Task<ClientInfoResponse> FetchAsync(int attempts)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return await FetchAsync();
+            }
+            catch when (attempt < attempts)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(attempt));
+            }
+        }
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Hub;
 
+#if CLIENT_INFO_V1
 /// <summary>
 /// Ответ <c>clientinfo.php</c>: проекты, ссылки и новости лаунчера.
 /// </summary>
@@ -19,6 +20,7 @@ internal sealed class ClientInfoResponse
     [JsonPropertyName("hubAssets")]
     public HubAssetsInfo? HubAssets { get; set; }
 }
+#endif
 
 /// <summary>
 /// Текст, который меняется от языка интерфейса лаунчера.

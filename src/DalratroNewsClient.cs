@@ -214,6 +214,8 @@ internal static class DalratroNewsClient
                 : SiteUrl + "/news/" + Uri.EscapeDataString(item.Slug),
             Slug = item.Slug,
             ImageUrl = Absolute(item.Cover),
+            Kind = tags.Contains("update") ? PromoKind.PatchNote : PromoKind.News,
+            SiteSlug = item.GameSlugs?.FirstOrDefault(),
         };
     }
 

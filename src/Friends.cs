@@ -26,3 +26,15 @@ internal sealed record FriendsData(
     /// </summary>
     public static readonly FriendsData Empty = new(Array.Empty<FriendEntry>(), Array.Empty<FriendRequestEntry>(), Array.Empty<FriendRequestEntry>());
 }
+
+/// <summary>How a friend request ended: befriended at once, sent and waiting, or refused.</summary>
+internal enum FriendAddResult
+{
+    Friend,
+    Outgoing,
+    NotFound,
+    Self,
+    Exists,
+    Limit,
+    Failed,
+}

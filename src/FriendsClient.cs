@@ -154,9 +154,9 @@ internal static class FriendsClient
             if (response.StatusCode == HttpStatusCode.NotFound) return FriendAddResult.NotFound;
             var dto = JsonSerializer.Deserialize<ChangeDto>(json, Json);
             // Any success whose relation is not exactly "friend", including a missing relation,
-            // counts as Requested.
+            // counts as an outgoing request.
             if (response.IsSuccessStatusCode)
-                return dto?.Relation == "friend" ? FriendAddResult.Friend : FriendAddResult.Requested;
+                return dto?.Relation == "friend" ? FriendAddResult.Friend : FriendAddResult.Outgoing;
             // No issues, or an unknown first code, gives Failed.
             var code = dto?.Issues?.FirstOrDefault()?.Code;
             return code switch

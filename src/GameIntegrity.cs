@@ -120,3 +120,11 @@ internal static class GameIntegrity
         public string Sha256 { get; set; } = "";
     }
 }
+
+internal enum GameIntegrityStatus
+{
+    Ok,
+    /// <summary>No manifest was written for this game.</summary>
+    Missing,
+    Mismatch,
+}

@@ -23,7 +23,7 @@ internal static class HubDataPaths
     /// Папка под %PUBLIC%, общая для всех пользователей системы; если %PUBLIC% не
     /// задана или не существует — под %LOCALAPPDATA%.
     /// </summary>
-    public static string Public
+    public static string LegacyPublic
     {
         get
         {
@@ -36,4 +36,14 @@ internal static class HubDataPaths
             return Path.Combine(baseDir, Name);
         }
     }
+
+    /// <summary>
+    /// Default folder of installed games, one subfolder per game key.
+    /// </summary>
+    public static string Games => Path.Combine(Local, "Games");
+
+    /// <summary>
+    /// Working folder handed to the desktop client at launch.
+    /// </summary>
+    public static string Run => Path.Combine(Local, "Run");
 }

@@ -30,3 +30,14 @@ internal sealed class HubNotification
                 System.Globalization.CultureInfo.InvariantCulture)
             : "";
 }
+
+internal enum HubNotificationKind
+{
+    Update,
+    GameUpdate,
+    Notice,
+    Event,
+    News,
+    PatchReview,
+    PatchComment,
+}

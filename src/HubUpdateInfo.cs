@@ -62,3 +62,16 @@ internal sealed class LooseBoolConverter : JsonConverter<bool>
     public override void Write(Utf8JsonWriter writer, bool value, JsonSerializerOptions options)
         => writer.WriteBooleanValue(value);
 }
+
+/// <summary>Why a hub update was not applied.</summary>
+internal enum HubUpdateFailure
+{
+    None,
+    Rejected,
+    Download,
+    Incomplete,
+    HashMismatch,
+    VersionMismatch,
+    Manifest,
+    SelfTest,
+}

@@ -190,6 +190,18 @@ internal sealed class NewsItem
     /// PublishedAt is kept apart from the free-text Date string and may be null.
     /// </summary>
     public DateTimeOffset? PublishedAt { get; set; }
+    public PromoKind Kind { get; set; }
+    /// <summary>
+    /// The site slug of the game the item belongs to; null for an item about the whole site.
+    /// </summary>
+    public string? SiteSlug { get; set; }
+}
+
+internal enum PromoKind
+{
+    News,
+    PatchNote,
+    Banner,
 }
 
 internal sealed class BannerItem

@@ -13,5 +13,5 @@ internal sealed class NewsArticle
 {
     public NewsItem Head { get; init; } = new();
 
-    public JsonElement Body { get; init; }
+    public JsonElement Body { get; set; }
 }

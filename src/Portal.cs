@@ -33,5 +33,3 @@ internal sealed class PortalTransferTarget
 }
 
 internal sealed record PortalTransferOptions(bool Registered, IReadOnlyList<PortalTransferTarget> Targets);
-internal sealed record PortalTransferResult(
-    PortalTransferOutcome Outcome, string ErrorCode, long? Balance, long? GameAmount);

@@ -37,4 +37,8 @@ internal enum PortalStoreOutcome
     RateLimited,
     Unavailable,
     Unknown,
+    Network,
+    Timeout,
+    Unreachable,
+    TooSlow,
 }

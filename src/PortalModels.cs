@@ -53,3 +53,82 @@ internal sealed record PortalStore(
 internal sealed record PortalInventory(
     bool                      Registered,
     IReadOnlyList<PortalItem> Items);
+
+/// <summary>
+/// An item's tooltip text and stats as the portal sends them.
+/// </summary>
+internal sealed class ItemTip
+{
+    [JsonPropertyName("description")]  public string?                     Description  { get; set; }
+    /// <summary>
+    /// The description as shipped, kept by the locale picker; never read from the portal.
+    /// </summary>
+    [JsonIgnore]                       public string?                     DescriptionRu { get; set; }
+    [JsonPropertyName("descriptions")] public Dictionary<string, string>? Descriptions { get; set; }
+    [JsonPropertyName("type")]         public string                      Type         { get; set; } = "";
+    [JsonPropertyName("stats")]        public ItemTipStats?               Stats        { get; set; }
+}
+
+/// <summary>One shelf of the portal store with its products.</summary>
+internal sealed class StoreShelf
+{
+    [JsonPropertyName("code")]  public string             Code  { get; set; } = "";
+    [JsonPropertyName("name")]  public string             Name  { get; set; } = "";
+    [JsonPropertyName("items")] public List<StoreProduct> Items { get; set; } = new();
+}
+
+internal sealed class StoreProduct : LocalizedItem
+{
+    [JsonPropertyName("id")]          public int                  Id          { get; set; }
+    [JsonPropertyName("description")] public string?              Description { get; set; }
+    [JsonPropertyName("icon")]        public string?              Icon        { get; set; }
+    [JsonPropertyName("image")]       public string?              Image       { get; set; }
+    [JsonPropertyName("frame")]       public int?                 Frame       { get; set; }
+    [JsonPropertyName("categories")]  public List<string>         Categories  { get; set; } = new();
+    [JsonPropertyName("prices")]      public List<StorePrice>     Prices      { get; set; } = new();
+    [JsonPropertyName("servers")]     public List<StoreServer>    Servers     { get; set; } = new();
+    /// <summary>The items a bundle holds; empty for a single item.</summary>
+    [JsonPropertyName("set")]         public List<StoreSetItem>   Set         { get; set; } = new();
+}
+
+/// <summary>A price in one currency; FullPrice is the price before a discount.</summary>
+internal sealed class StorePrice
+{
+    [JsonPropertyName("currency")]  public string Currency  { get; set; } = "";
+    [JsonPropertyName("price")]     public long   Price     { get; set; }
+    [JsonPropertyName("fullPrice")] public long?  FullPrice { get; set; }
+    [JsonPropertyName("name")]      public string Name      { get; set; } = "";
+}
+
+/// <summary>A game server a product can be delivered to.</summary>
+internal sealed class StoreServer
+{
+    [JsonPropertyName("code")] public string Code { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+}
+
+internal sealed class StoreSetItem : LocalizedItem
+{
+    [JsonPropertyName("amount")] public long Amount { get; set; }
+    [JsonPropertyName("frame")]  public int? Frame  { get; set; }
+}
+
+/// <summary>An item the player owns on the portal, waiting to be sent to a game or already sent.</summary>
+internal sealed class PortalItem : LocalizedItem
+{
+    [JsonPropertyName("id")]         public string               Id         { get; set; } = "";
+    [JsonPropertyName("status")]     public string               Status     { get; set; } = "";
+    [JsonPropertyName("server")]     public string               Server     { get; set; } = "";
+    [JsonPropertyName("serverName")] public string?              ServerName { get; set; }
+    [JsonPropertyName("icon")]       public string?              Icon       { get; set; }
+    [JsonPropertyName("frame")]      public int?                 Frame      { get; set; }
+    [JsonPropertyName("amount")]     public long                 Amount     { get; set; }
+    [JsonPropertyName("created")]    public DateTimeOffset?      Created    { get; set; }
+    [JsonPropertyName("transfer")]   public PortalItemTransfer?  Transfer   { get; set; }
+}
+
+internal sealed class PortalItemTransfer
+{
+    [JsonPropertyName("status")]      public string? Status      { get; set; }
+    [JsonPropertyName("completedAt")] public string? CompletedAt { get; set; }
+}

@@ -253,3 +253,12 @@ internal static class ProfileClient
         public DateTimeOffset LastPlayedAt { get; set; }
     }
 }
+
+/// <summary>How a profile write ended: stored, the token refused, the data refused, or no answer.</summary>
+internal enum ProfileUpload
+{
+    Ok,
+    Unauthorized,
+    Rejected,
+    Failed,
+}

@@ -6,6 +6,8 @@ internal enum ProjectKind
 {
     Flash,
     Web,
+    Installed,
+    Native,
 }
 
 /// <summary>

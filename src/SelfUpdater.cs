@@ -35,15 +35,15 @@ internal static class SelfUpdater
         {
             var folder = await FolderUpdater.ApplyAsync(info, progress, step, totalSteps);
             if (folder.Applied) { HubLocalSettings.ClearRejectedUpdate(); return true; }
-            if (folder.Reject) RejectUpdate(info.Version, folder.Failure);
-            else LastFailure = folder.Failure;
+            if (folder.Rejected) RejectUpdate(info.Version, folder.Why);
+            else LastFailure = folder.Why;
             return false;
         }
 
         if (HubMigration.CanMigrate(info))
         {
             var migration = await HubMigration.StartAsync(info, progress, step, totalSteps);
-            if (migration.Started) { HubLocalSettings.ClearRejectedUpdate(); return true; }
+            if (migration.Handed) { HubLocalSettings.ClearRejectedUpdate(); return true; }
             if (migration.Reject) RejectUpdate(info.Version, migration.Failure);
             else LastFailure = migration.Failure;
             return false;
@@ -348,12 +348,12 @@ internal static class SelfUpdater
         if (info == null || string.IsNullOrWhiteSpace(info.Version)) return false;
 
         if (!HubInstall.IsInstalled)
-            return !string.IsNullOrWhiteSpace(info.Url) && IsNewerVersion(info.Version, "1.0.39")
-                   || HubMigration.CanMigrate(info) && !IsNewerVersion("1.0.39", info.Version) &&
-                      (IsNewerVersion(info.Version, "1.0.39") ||
+            return !string.IsNullOrWhiteSpace(info.Url) && IsNewerVersion(info.Version, HubVersion.Current)
+                   || HubMigration.CanMigrate(info) && !IsNewerVersion(HubVersion.Current, info.Version) &&
+                      (IsNewerVersion(info.Version, HubVersion.Current) ||
                        HubLocalSettings.RejectedUpdateVersion != info.Version);
 
-        return FolderUpdater.CanApply(info) && IsNewerVersion(info.Version, "1.0.39");
+        return FolderUpdater.CanApply(info) && IsNewerVersion(info.Version, HubVersion.Current);
     }
 
     private static bool IsNewerVersion(string serverVersion, string localVersion)

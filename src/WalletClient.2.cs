@@ -23,6 +23,8 @@ namespace Hub;
 /// </summary>
 internal sealed record WalletOrderResult(string? OrderId, string? RedirectUrl, string Status);
 
+// The records the windows read (WalletPackage.Bonus, WalletState.Games) stand in WalletClient.cs.
+#if WALLET_RECORDS_V2
 /// <summary>
 /// Plånbokens tillstånd som hubben visar: spelarens kupongsaldo, om överföring
 /// och köp är tillåtna, listorna över servrar och paket, samt status för en
@@ -55,6 +57,7 @@ internal sealed record WalletServer(string Id, string Name);
 /// Ett kupongpaket som kan köpas.
 /// </summary>
 internal sealed record WalletPackage(string Id, int Coupons, int BonusCoupons, decimal Price, string Currency);
+#endif
 
 /// <summary>Resultatet av en överföringsbegäran.</summary>
 internal enum TransferOutcome
