@@ -46,6 +46,8 @@ internal sealed class EventGoalProgress
     public bool Completed { get; set; }
     public List<EventReward> Rewards { get; set; } = new();
     public int? Steps { get; set; }
+    /// <summary>The goal opens only after the previous one is done.</summary>
+    public bool Locked { get; set; }
 }
 
 internal sealed class EventGoal
@@ -61,6 +63,25 @@ internal sealed class EventGoal
     /// Nullable, so code that reads the player's own progress must check for null first.
     /// </summary>
     public EventGoalProgress? My { get; set; }
+    /// <summary>Each server's total of a "server" goal; null for other kinds.</summary>
+    public List<EventServerTotal>? ServerTotals { get; set; }
+    /// <summary>The least own contribution that counts for a "server" goal.</summary>
+    public long? MinContribution { get; set; }
+}
+
+internal sealed class EventServerTotal
+{
+    public string Server { get; set; } = "";
+    public long Total { get; set; }
+    public bool Reached { get; set; }
+}
+
+/// <summary>The least score that wins the prize of places PlaceFrom..PlaceTo.</summary>
+internal sealed class EventPlaceMin
+{
+    public int PlaceFrom { get; set; }
+    public int PlaceTo { get; set; }
+    public long Min { get; set; }
 }
 
 internal sealed class EventTopPlace
@@ -68,6 +89,8 @@ internal sealed class EventTopPlace
     public int Place { get; set; }
     public string Name { get; set; } = "";
     public long Value { get; set; }
+    /// <summary>The prize place this row wins, when the ranking has place minimums.</summary>
+    public int? PrizePlace { get; set; }
 }
 
 internal sealed class EventTop
@@ -77,6 +100,7 @@ internal sealed class EventTop
     public string Server { get; set; } = "";
     public int PrizePlaces { get; set; }
     public List<EventTopPlace> Places { get; set; } = new();
+    public List<EventPlaceMin> PlaceMins { get; set; } = new();
 
     /// <summary>Своя строка в топе.</summary>
     public EventTopPlace? My { get; set; }

@@ -8,6 +8,7 @@
  * FinishArgument. RunFinish runs in that relaunched process and may call RollBack;
  * CleanupOldVersions later removes folders the state no longer names.
  */
+using System.IO;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;

@@ -4,6 +4,8 @@
  * catalogue read is kept under HubDataPaths.Local with its art, so a start without a connection
  * shows what was seen before. RefreshAsync fetches it again and raises Changed when it differs.
  */
+using System.IO;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

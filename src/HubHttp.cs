@@ -2,6 +2,9 @@
  * The HTTP plumbing shared by the hub's downloaders: a client factory with the hub's user agent,
  * a retry loop with fixed pauses, and a stream copy that fails when the peer goes silent.
  */
+using System.IO;
+using System.Net.Http;
+
 namespace Hub;
 
 internal static class HubHttp

@@ -3,6 +3,7 @@
  * with the current and previous versions, and one app-{version} folder per version. A copy that
  * runs from an app-{version} folder beside hub-install.json is installed; any other is portable.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;

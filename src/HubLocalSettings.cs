@@ -6,6 +6,7 @@
  * so the earlier file stays. Clamping and defaulting mostly happen on read (volume, presence,
  * privacy, download cap), so values that are out of range or absent still come back usable.
  */
+using System.IO;
 using System.Text.Json;
 
 namespace Hub;

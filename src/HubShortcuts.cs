@@ -5,6 +5,7 @@
  * a link through the WScript.Shell COM object unless it already targets this exe. A test copy uses
  * its own link name and its own initialized flag.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace Hub;

@@ -6,6 +6,7 @@
  * Translate tries an exact hit, then templates longest first, and copies the captured pieces into
  * the translated text.
  */
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;

@@ -472,3 +472,12 @@ sealed class GameTheme
     /// </summary>
     public double LogoAspect { get; init; } = 0.51;
 }
+
+/// <summary>A game's release stage as the site's catalogue names it.</summary>
+internal enum GameStage
+{
+    Live,
+    OpenTest,
+    ClosedTest,
+    ComingSoon,
+}

@@ -4,7 +4,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using Hub.Wpf.Model;
 using Hub.Wpf.Store;
 
 namespace Hub.Wpf.Views;
@@ -45,6 +44,9 @@ public partial class InventoryView : UserControl
         static r => (r.Event.Project, null);
 
     private InventoryState? _state;
+
+    /// <summary>The event rewards last loaded; the profile lists them.</summary>
+    internal InventoryState? EventRewards => _state;
     private PortalInventory? _portal;
 
     /// <summary>Отмеченные записи — по <see cref="Entry.Key"/>: пересборка записей выбор не переносит.</summary>

@@ -390,7 +390,7 @@ internal sealed class ProfileView : UserControl
         // The tester badge appears only on my own non-preview profile.
         if (own && _data.Tester)
         {
-            var testerBadge = DesktopUi.Badges((L("ТЕСТЕР", "TESTER", "测试人员"), Color.FromRgb(245, 181, 61)));
+            var testerBadge = DesktopUi.Badges([(L("ТЕСТЕР", "TESTER", "测试人员"), Color.FromRgb(245, 181, 61))]);
             testerBadge.Margin = new Thickness(0, 12, 0, 0);
             nameBlock.Children.Add(testerBadge);
         }

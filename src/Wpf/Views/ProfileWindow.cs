@@ -5,7 +5,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using Hub.Wpf.State;
 
 namespace Hub.Wpf.Views;
 

@@ -26,7 +26,7 @@ public partial class ProjectView : UserControl
     /// Assigned by SetProject; the page's methods that read _info.Key rely on that call having
     /// happened.
     /// </summary>
-    private ProjectDisplayInfo _info = null!;
+    private ProjectDisplayInfo _info = default;
     /// <summary>
     /// Optional client details from SetClientInfo; its ContentVersion feeds the client strip and is
     /// the fallback version in the update message.
