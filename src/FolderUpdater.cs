@@ -9,6 +9,7 @@
  * CleanupOldVersions later removes folders the state no longer names.
  */
 using System.IO;
+using System.Net.Http;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;

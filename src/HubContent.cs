@@ -23,7 +23,6 @@ internal static class HubContent
 
     private static readonly HttpClient Http = HubHttp.Create(TimeSpan.FromSeconds(30));
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
-    private static readonly Dictionary<string, ImageSource?> Images = new();
     private static Catalog _catalog = new();
     private static string? _raw;
 
@@ -61,7 +60,6 @@ internal static class HubContent
             Directory.CreateDirectory(Dir);
             File.WriteAllText(CachePath + ".tmp", raw);
             File.Move(CachePath + ".tmp", CachePath, true);
-            lock (Images) Images.Clear();
             Changed?.Invoke();
         }
         catch (Exception e)
@@ -108,29 +106,26 @@ internal static class HubContent
     /// <summary>The downloaded art of the game, or null when the site has none or it is not on disk yet.</summary>
     public static ImageSource? Art(string key, string kind)
     {
-        if (ArtInfo(key, kind) is not { } art) return null;
-        lock (Images)
+        if (ArtInfo(key, kind) is not { } art || !File.Exists(ArtPath(art.Url))) return null;
+        // An address names one picture for good, so a decoded picture is kept by its address.
+        lock (ArtImages.Loaded)
         {
-            if (Images.TryGetValue(art.Url, out var cached)) return cached;
-            ImageSource? image = null;
+            if (ArtImages.Loaded.TryGetValue(art.Url, out var cached)) return cached;
             try
             {
-                if (File.Exists(ArtPath(art.Url)))
-                {
-                    var bitmap = new BitmapImage();
-                    bitmap.BeginInit();
-                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                    bitmap.UriSource = new Uri(ArtPath(art.Url), UriKind.Absolute);
-                    bitmap.EndInit();
-                    bitmap.Freeze();
-                    image = bitmap;
-                }
+                var bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.UriSource = new Uri(ArtPath(art.Url), UriKind.Absolute);
+                bitmap.EndInit();
+                bitmap.Freeze();
+                return ArtImages.Loaded[art.Url] = bitmap;
             }
             catch (Exception e)
             {
                 HubLog.Write("content: art " + key + "/" + kind + ": " + e.Message);
+                return null;
             }
-            return Images[art.Url] = image;
         }
     }
 
@@ -198,6 +193,12 @@ internal static class HubContent
             if (total > limit) throw new InvalidDataException("too large: " + url);
         });
         return buffer.ToArray();
+    }
+
+    /// <summary>Apart from the catalogue, so that reading it needs no imaging code.</summary>
+    private static class ArtImages
+    {
+        public static readonly Dictionary<string, ImageSource> Loaded = new();
     }
 
     private sealed class Catalog

@@ -29,7 +29,7 @@ namespace Hub
             [JsonPropertyName("reason")] public string? Reason { get; set; }
         }
 
-        public static async Task<Result> StartSessionAsync(DalratroSsoInfo cfg, string accessToken)
+        public static async Task<Result> StartSessionAsync(DalratroSsoInfo cfg, string accessToken, string? locale = null)
         {
             // Only an absolute HTTPS session URL is accepted, because an access token is sent to
             // it.
@@ -49,7 +49,10 @@ namespace Hub
                     AllowAutoRedirect = false, // любой 302 на сессии — признак ошибки, в браузер переходим только с play_url
                 };
                 using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(20) };
-                var request = JsonSerializer.Serialize(new { access_token = accessToken });
+                // The game's language goes along when the caller names one.
+                var request = locale is null
+                    ? JsonSerializer.Serialize(new { access_token = accessToken })
+                    : JsonSerializer.Serialize(new { access_token = accessToken, locale });
                 response = await http.PostAsync(sessionUri, new StringContent(request, Encoding.UTF8, "application/json"));
             }
             catch (Exception ex)

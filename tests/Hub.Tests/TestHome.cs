@@ -13,7 +13,8 @@ internal static class TestHome
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        // GetFolderPath gives "" for a folder that does not exist, and the data would land in the working folder.
+        Directory.CreateDirectory(Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, "data"));
