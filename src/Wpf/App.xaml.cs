@@ -11,7 +11,6 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using Hub.Core.Auth;
 using Hub.Wpf.Views;
 
 namespace Hub.Wpf;
@@ -62,7 +61,7 @@ public partial class App : Application
         }
 
         HubLog.InstallGlobalHandlers();
-        HubLog.Write("start args=[" + string.Join(' ', e.Args) + "] version=1.0.39");
+        HubLog.Write("start args=[" + string.Join(' ', e.Args) + "] version=" + HubVersion.Current);
         DispatcherUnhandledException += (_, args) => HubLog.Write("DispatcherUnhandledException", args.Exception);
 
         // Startup carries on after this message. The Hub still runs, only without storage.
@@ -172,7 +171,7 @@ public partial class App : Application
         var listener = new Thread(() =>
         {
             while (_showEvent.WaitOne())
-                Dispatcher.BeginInvoke(() => Views.MainWindow.Instance?.ShowFromTray());
+                Dispatcher.BeginInvoke(() => Wpf.MainWindow.Instance?.ShowFromTray());
         })
         { IsBackground = true, Name = "HubShowListener" };
         listener.Start();

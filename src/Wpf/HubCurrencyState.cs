@@ -21,6 +21,8 @@ internal sealed class HubCurrencyState
     private readonly Func<string?> _portalUrl;
     private readonly Func<string, string, string, string> _l;
     private readonly List<CurrencyHistoryItem> _history = [];
+    /// <summary>Request keys already in the history, so a retried purchase is listed once.</summary>
+    private readonly HashSet<Guid> _recorded = [];
     private WalletState? _wallet;
 
     public HubCurrencyState(Func<Task<string?>> accountToken, Func<Task<string?>> portalToken,
@@ -117,7 +119,7 @@ internal sealed class HubCurrencyState
             _ => NoAnswer(),
         };
         if (result.Balance is { } balance && _wallet is not null) _wallet = _wallet with { Balance = balance };
-        if (op.Status != CurrencyOpStatus.Failed && op.Status != CurrencyOpStatus.Unknown)
+        if (op.Status is CurrencyOpStatus.Success or CurrencyOpStatus.AlreadyProcessed && _recorded.Add(requestKey))
             _history.Add(new CurrencyHistoryItem(DateTime.Now, CurrencyHistoryKind.Purchase, amount, amount, key));
         Changed?.Invoke();
         return op;

@@ -210,20 +210,25 @@ public partial class MainWindow : Window
         if (_profileView == null) return;
         var rewards = _inventoryView?.EventRewards?.Rewards ?? [];
         var loc = _currentLocale;
-        var games = _library.Select(key => new ProfileGame(key, HubContent.DisplayTitle(key), loc,
-            ProfileGame.DefaultDescription,
-            ProfilePlaytime(key),
-            Playtime.LastPlayedAt(key))).ToList();
-        // One achievement per event code, carrying the number of rewards from that event and the
-        // time of the latest one, newest events first.
+        var games = _library.Select(key => new ProfileGame
+        {
+            Key = key,
+            Title = HubContent.DisplayTitle(key),
+            Playtime = ProfilePlaytime(key),
+            LastLaunch = HubLocalSettings.LastLaunch(key),
+            Playing = Playtime.IsPlaying(key),
+        }).ToList();
+        // One achievement per event, with its best place, the goals rewarded, the number of
+        // rewards from that event and the time of the latest one, newest events first.
         var achievements = rewards.GroupBy(r => r.Event.Code)
-            .Select(g => new ProfileAchievement(
-                g.Key,
-                g.Key,
-                DiscordAwards.Day(g.Key),
-                g.Key,
-                g.Count(),
-                g.Max(r => r.Received)))
+            .Select(g => new ProfileAchievement
+            {
+                Event = g.First().Event.Title.Get(loc),
+                Detail = string.Join(" · ", g.Select(r => r.Goal.Title.Get(loc)).Where(t => t != "").Distinct()),
+                Place = g.Min(r => r.Place),
+                Rewards = g.Count(),
+                When = g.Max(r => r.EarnedAt),
+            })
             .OrderByDescending(a => a.When).ToList();
         _profileView.SetData(new ProfileData
         {

@@ -470,13 +470,13 @@ namespace  Hub.Wpf
 
         readonly HashSet<string> _activeDownloads = new();
         readonly HashSet<string> _launching = new();
-        readonly Dictionary<string, (ProjectDownloadProgress value, string activity)> _downloads = new();
+        readonly Dictionary<string, (ProjectDownloadProgress Progress, string activity)> _downloads = new();
         bool _headerNameShown = true;
-        readonly List<(string key, string version, bool patch, DateTime at)> _downloadHistory = new();
+        readonly List<(string Key, string Message, bool Failed, DateTime At)> _downloadHistory = new();
         // key -> (stamp, bytes done, activity) samples in the measured window
         readonly Dictionary<string, List<(long stamp, long done, string activity)>> _downloadSamples = new();
-        // project key -> (code, downloadUri, expires)
-        readonly Dictionary<string, (string code, string downloadUri, DateTime expires)> _gameCodes = new();
+        // resource -> (code, the account token it was made for, when it was made)
+        readonly Dictionary<string, (string Code, string AccessToken, DateTime CreatedAt)> _gameCodes = new();
         /// <summary>
         /// One slot, initially free, so at most one holder at a time.
         /// </summary>

@@ -390,7 +390,7 @@ public partial class MainWindow
     /// delegates, so the state always reads the current session.
     /// </summary>
     private HubCurrencyState Currency => _currencyState ??= new HubCurrencyState(
-        GetAccountAccessTokenAsync, GetCalleZoTokenAsync, () => PortalUrl, Localize);
+        GetAccountAccessTokenAsync, GetChibiNinjaTokenAsync, () => PortalUrl, Localize);
 
     private string AccountName => !string.IsNullOrEmpty(_dalratroTokens?.Nickname)
         ? _dalratroTokens!.Nickname!
@@ -582,6 +582,8 @@ public partial class MainWindow
         DownloadsButton.ToolTip = Localize("Загрузки", "Downloads", "下载");
         UpdateDownloadsLabel();
         MaximizeButton.ToolTip = Localize("Развернуть / восстановить", "Maximize / restore", "最大化 / 还原");
+        if (_currentLocale is "ru" or "en" or "zh")
+            (_currentLocale switch { "en" => LangEn, "zh" => LangZh, _ => LangRu }).IsChecked = true;
     }
 
     /// <summary>
@@ -667,7 +669,7 @@ public partial class MainWindow
     /// </summary>
     private async Task RefreshPortalBalanceAsync()
     {
-        var token = await GetCalleZoTokenAsync();
+        var token = await GetChibiNinjaTokenAsync();
         var url = PortalUrl;
         var balance = token is null || url is null ? null : await PortalClient.FetchBalanceAsync(url, token);
         // When a token exists but the fetch fails, the last known balance is kept. With no token

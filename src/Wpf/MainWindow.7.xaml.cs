@@ -17,6 +17,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
+using System.Windows.Forms;
+using Hub.Wpf.Views;
 using Application = System.Windows.Application;
 using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 using ToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
@@ -97,13 +99,11 @@ namespace Hub.Wpf
                                 _ => "en_us",
                             };
                             // The mapped locale is passed only for the two keys named in the
-                            // condition, and the last argument is true for a single key. Every
-                            // other game gets a null locale and false.
+                            // condition. Every other game gets a null locale.
                             var started = await WebGameSsoClient.StartSessionAsync(
                                 sso,
                                 token,
-                                info.Key is "NinjaWars" or "ChibiReborn" ? locale : null,
-                                info.Key == "ChibiReborn");
+                                info.Key is "NinjaWars" or "ChibiReborn" ? locale : null);
                             // Besides the started session, the lambda returns its status and
                             // reason for RunWithGameLaunchAsync to act on.
                             return (started.Status, started.Reason, started);
@@ -200,20 +200,20 @@ namespace Hub.Wpf
                 "Феникс — возрождённый сервер ChibiNinja: классический мир на новом сервере, вход через аккаунт Dalratro Hub.",
                 "Phoenix — the reborn ChibiNinja server: the classic world on a new server, sign in with your Dalratro Hub account.",
                 "凤凰 —— 重生的 ChibiNinja 服务器：经典世界来到新服务器，使用 Dalratro Hub 账号登录。",
-                Icon: "icons/projects/fenix.png", IconSearchRadius: 48, ResourceFolder: "chibininja", Variant: "fenix",
+                IconImagePath: "icons/projects/fenix.png", IconSize: 48, EventsProject: "chibininja", EventsServer: "fenix",
                 TitleEn: "Phoenix", TitleZh: "凤凰"),
             new("NinjaWars", ProjectKind.Web, "NinjaWars", "NW",
                 "background/projects/NinjaWars/hero.jpg", "background/projects/NinjaWars/bg.jpg",
                 "Отдельная игра во вселенной ChibiNinja — открывается прямо в окне Hub, без установки.",
                 "A separate game in the ChibiNinja universe — play inside Hub, without installing a client.",
                 "ChibiNinja 世界观下的独立游戏，直接在 Hub 中运行，无需安装客户端。",
-                Web: true, Icon: "icons/projects/ninjawars.png", ResourceFolder: "ninjawars"),
+                IconImagePath: "icons/projects/ninjawars.png", EventsProject: "ninjawars"),
             new("ChibiReborn", ProjectKind.Web, "Chibi Reborn", "R",
                 "DesignAssets/Reborn/hero-banner-clean.png", "DesignAssets/Reborn/background.png",
                 "CHIBI NINJA REBORN — возвращение легендарного мира шиноби в новом формате. Собирай отряд, развивай героев и открой новую главу!",
                 "CHIBI NINJA REBORN — a new chapter in the legendary shinobi world. Build your squad and develop your heroes!",
                 "CHIBI NINJA REBORN —— 传奇忍者世界的新篇章。组建队伍，培养英雄，开启冒险！",
-                FallbackUrl: "https://s1.reborn.example/?app=hub"),
+                DefaultWebUrl: "https://s1.reborn.example/?app=hub"),
             new("Battlecards", ProjectKind.Installed, "BattleCards", "BC", "", "",
                 "Карточная стратегия во вселенной Dalratro: собирай колоду и сражайся с игроками.",
                 "A card strategy game in the Dalratro universe: build your deck and battle other players.",

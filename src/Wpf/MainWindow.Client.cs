@@ -27,7 +27,7 @@ public partial class MainWindow
         var info = Array.Find(ProjectDisplayInfos, p => p.Key == filter);
         // Games with their own art show it, and every other key, including all games, falls back
         // to the shared hub background.
-        BackgroundImage.Source = info?.BackgroundArt ?? ResourceImages.TryLoad(HubBackgroundPath);
+        BackgroundImage.Source = info.BackgroundArt ?? ResourceImages.TryLoad(HubBackgroundPath);
 
         // The view is created lazily and reused, so the filter is set again on every visit instead
         // of only once.
@@ -53,7 +53,7 @@ public partial class MainWindow
         UpdateSectionTabs();
         NavRail.SetSelectedKey(filter);
         var info = Array.Find(ProjectDisplayInfos, p => p.Key == filter);
-        BackgroundImage.Source = info?.BackgroundArt ?? ResourceImages.TryLoad(HubBackgroundPath);
+        BackgroundImage.Source = info.BackgroundArt ?? ResourceImages.TryLoad(HubBackgroundPath);
 
         // The events section is built once. The click handler is attached only here, so it is not
         // added again on later visits.

@@ -511,7 +511,7 @@ namespace Hub.Wpf
         private async System.Threading.Tasks.Task<HubUpdateInfo?> CheckHubUpdateAsync()
         {
             // Null means the refresh itself failed.
-            if (!await RefreshLaunchInfoAsync(showErrors: false, runUpdate: false))
+            if (!await RefreshLaunchInfoAsync(prompt: false))
                 return null;
             // An empty info object stands for a successful check with no update, so callers can
             // tell that apart from the null failure result.

@@ -53,7 +53,7 @@ public partial class LoadingWindow : Window
         if (_hidden)
         {
             HubLog.Write("main window hidden to tray");
-            _mainWindow.HideToTray(fromClose: false);
+            _mainWindow.HideToTray(showBalloon: false);
             Close();
             return;
         }

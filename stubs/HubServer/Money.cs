@@ -181,7 +181,7 @@ public sealed partial class HubStandIn
             lock (_gate)
             {
                 var id = "ord-" + ++_orderIds;
-                me.Orders[id] = "pending";
+                me.Orders[id] = "created";
                 return Json(new { orderId = id, redirectUrl = Portal + "/pay/" + id, status = "created" }, 201);
             }
         });

@@ -100,7 +100,7 @@ public class MoneyTests
         Assert.Equal("created", order.Status);
         Assert.StartsWith("https://", order.RedirectUrl);
         var after = await WalletClient.FetchAsync(token, order.OrderId);
-        Assert.Equal(("pending", 230), (after!.OrderStatus, after.Balance));
+        Assert.Equal(("created", 230), (after!.OrderStatus, after.Balance));
         Assert.Equal("unauthorized", (await WalletClient.CreateOrderAsync("stale-token", wallet.Packages[0].Id, "en")).Status);
     }
 }
