@@ -112,8 +112,7 @@ internal sealed class HubCurrencyState
             TransferOutcome.Insufficient => Failed(_l("Не хватает H-coin.", "Not enough H-coin.", "H-coin 不足。")),
             TransferOutcome.Returned => Failed(_l("Доставка в игру не удалась, H-coin возвращены.",
                 "Delivery to the game failed, the H-coin were returned.", "发放到游戏失败，H-coin 已退回。")),
-            TransferOutcome.Unauthorized => Failed(_l("Войдите в аккаунт Dalratro Hub.",
-                "Sign in to your Dalratro Hub account.", "请登录 Dalratro Hub 账号。")),
+            TransferOutcome.Unauthorized => Failed(SignInFirst),
             TransferOutcome.Rejected => Failed(_l("Покупка отклонена", "The purchase was declined", "购买被拒绝")
                 + (string.IsNullOrEmpty(result.ErrorCode) ? "." : ": " + result.ErrorCode)),
             _ => NoAnswer(),
@@ -131,7 +130,7 @@ internal sealed class HubCurrencyState
         var token = await _portalToken();
         var url = _portalUrl();
         if (token is null || url is null)
-            return (null, _l("Войдите в аккаунт Dalratro Hub.", "Sign in to your Dalratro Hub account.", "请登录 Dalratro Hub 账号。"));
+            return (null, SignInFirst);
         var options = await PortalClient.FetchTransferOptionsAsync(url, token);
         if (options is null)
             return (null, _l("Портал сейчас недоступен.", "The portal is unavailable right now.", "门户暂时不可用。"));
@@ -163,8 +162,7 @@ internal sealed class HubCurrencyState
             PortalTransferOutcome.NoCharacter => Failed(_l("Сначала создайте персонажа на этом сервере.",
                 "Create a character on this server first.", "请先在该服务器创建角色。")),
             PortalTransferOutcome.Banned => Failed(_l("Аккаунт заблокирован.", "The account is blocked.", "账号已被封禁。")),
-            PortalTransferOutcome.Unauthorized => Failed(_l("Войдите в аккаунт Dalratro Hub.",
-                "Sign in to your Dalratro Hub account.", "请登录 Dalratro Hub 账号。")),
+            PortalTransferOutcome.Unauthorized => Failed(SignInFirst),
             PortalTransferOutcome.Rejected => Failed(_l("Перевод отклонён", "The transfer was declined", "转入被拒绝")
                 + (string.IsNullOrEmpty(result.ErrorCode) ? "." : ": " + result.ErrorCode)),
             PortalTransferOutcome.RateLimited => Failed(_l("Слишком много попыток, подождите минуту.",
@@ -191,7 +189,7 @@ internal sealed class HubCurrencyState
         return order.Status switch
         {
             "created" => (order.OrderId, order.RedirectUrl, ""),
-            "unauthorized" => (null, null, _l("Войдите в аккаунт Dalratro Hub.", "Sign in to your Dalratro Hub account.", "请登录 Dalratro Hub 账号。")),
+            "unauthorized" => (null, null, SignInFirst),
             _ => (null, null, _l("Пополнение сейчас недоступно", "Top-up is unavailable right now", "暂时无法充值") + " (" + order.Status + ")."),
         };
     }
@@ -205,6 +203,8 @@ internal sealed class HubCurrencyState
         Changed?.Invoke();
         return wallet?.OrderStatus;
     }
+
+    private string SignInFirst => _l("Войдите в аккаунт Dalratro Hub.", "Sign in to your Dalratro Hub account.", "请登录 Dalratro Hub 账号。");
 
     private static CurrencyOpResult Failed(string message) => new(CurrencyOpStatus.Failed, message, 0);
 
