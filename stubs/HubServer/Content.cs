@@ -28,7 +28,7 @@ internal sealed class Reward(int id, int step)
 public sealed partial class HubStandIn
 {
     private const string Launcher = "https://v0.launcher-host.example", Portal = "https://portal.example", HubSite = "https://hub.example";
-    private const string HubUpdateVersion = "1.0.26";
+    private const string HubUpdateVersion = "1.0.40";
 
     private static readonly Dictionary<string, GameDef> Games = new()
     {
