@@ -85,6 +85,21 @@ sealed class FriendsPanelView : Border
     public event Action<string>? StatusChanged;
 
     /// <summary>
+    /// Creates the elements kept across rebuilds. The box has no background of its own, so the
+    /// hint under it in the same cell shows through while it is empty.
+    /// </summary>
+    public FriendsPanelView()
+    {
+        Background = PanelBrush;
+        _search = new TextBox { Background = Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = Brushes.White, CaretBrush = Brushes.White, FontSize = 13, VerticalContentAlignment = VerticalAlignment.Center };
+        _search.TextChanged += SearchTextChanged;
+        _search.KeyDown += SearchKeyDown;
+        _searchHint = new TextBlock { Foreground = DesktopUi.Muted, FontSize = 13, VerticalAlignment = VerticalAlignment.Center };
+        _message = new TextBlock { Margin = new Thickness(16, 0, 16, 6), FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        _list = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(6, 0, 6, 0) };
+    }
+
+    /// <summary>
     /// Chooses the Russian, English or Chinese text for the current _locale. Every visible string
     /// goes through this, which is why a locale change needs a full Render.
     /// </summary>
