@@ -7,7 +7,6 @@ internal enum ProjectKind
     Flash,
     Web,
     Installed,
-    Native,
 }
 
 /// <summary>

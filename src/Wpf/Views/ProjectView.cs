@@ -486,7 +486,7 @@ public partial class ProjectView : UserControl
     internal event Action? EventsTabOpened;
 
     /// <summary>
-    /// Installed games report the size InstalledGames keeps; native games sum every file under
+    /// Installed games report the size InstalledGames keeps; Flash clients sum every file under
     /// their folder in the games directory; other kinds return null so the row is omitted.
     /// 52,428,800 bytes / 1,048,576 shows "50 MB", rounded to whole megabytes.
     /// </summary>
@@ -497,7 +497,7 @@ public partial class ProjectView : UserControl
             if (!InstalledGames.IsInstalled(_info.Key)) return L("Не установлена", "Not installed", "未安装");
             return $"{InstalledGames.DiskBytes(_info.Key) / 1048576.0:0} {L("МБ", "MB", "MB")}";
         }
-        if (_info.Kind != ProjectKind.Native) return null;
+        if (_info.Kind != ProjectKind.Flash) return null;
         try
         {
             var dir = new DirectoryInfo(System.IO.Path.Combine(HubDataPaths.Games, _info.Key));
@@ -588,9 +588,9 @@ public partial class ProjectView : UserControl
             clientInfo.Children.Add(val);
         }
         client.Children.Add(clientInfo);
-        // Скачанные или установленные сборки (Native/Installed) — проверить файлы
+        // Скачанные или установленные сборки (Flash/Installed) — проверить файлы
         // и удалить. Web-проект своих файлов не держит.
-        bool officialInstalled = _info.Kind == ProjectKind.Native
+        bool officialInstalled = _info.Kind == ProjectKind.Flash
                                  ? Directory.Exists(System.IO.Path.Combine(HubDataPaths.Games, _info.Key))
                                  : _info.Kind == ProjectKind.Installed && InstalledGames.IsInstalled(_info.Key);
         if (officialInstalled)
