@@ -33,3 +33,8 @@ internal sealed class PortalTransferTarget
 }
 
 internal sealed record PortalTransferOptions(bool Registered, IReadOnlyList<PortalTransferTarget> Targets);
+// The record the clients build stands in PortalClient.cs, with its optional fields.
+#if PORTAL_TRANSFER_RESULT_V1
+internal sealed record PortalTransferResult(
+    PortalTransferOutcome Outcome, string ErrorCode, long? Balance, long? GameAmount);
+#endif
