@@ -257,7 +257,7 @@ public sealed partial class HubStandIn
         app.MapPost("/events/player.php", async (HttpContext c) =>
         {
             var body = await BodyAsync(c);
-            var me = ByToken(Str(body, "accessToken"));
+            var me = ByTokenOrCode(Str(body, "accessToken"));
             switch (Str(body, "event"))
             {
                 case "list":

@@ -2,23 +2,32 @@
  * Plain stand-ins for the game servers, one per game host: the status of its servers for the
  * player, a session for the launcher's token or for a one-time launch code from the portal (a
  * ticket and launch key for the desktop games; a play address and a session cookie for the web
- * game), and the portal's launch codes. A banned player is refused everywhere.
+ * game), and the portal's launch codes. A launch code lives two minutes (the launcher reuses one for
+ * 90 s): the status, the events and the portal's money services take it as its player's token,
+ * and a session uses it up. A banned player is refused everywhere.
  */
 namespace HubServer;
 
 public sealed partial class HubStandIn
 {
-    private readonly Dictionary<string, (Player Player, string Resource)> _launchCodes = [];
+    private readonly Dictionary<string, (Player Player, string Resource, DateTimeOffset Until)> _launchCodes = [];
 
     private static KeyValuePair<string, GameDef>? GameAt(HttpContext c)
         => Games.FirstOrDefault(g => g.Value.Host == c.Request.Host.Host) is { Key: not null } g ? g : null;
+
+    /// <summary>The player of an account token or of an unexpired launch code, which stays usable.</summary>
+    private Player? ByTokenOrCode(string? token)
+    {
+        lock (_gate)
+            return ByToken(token) ?? (token != null && _launchCodes.TryGetValue(token, out var code) && code.Until > DateTimeOffset.UtcNow ? code.Player : null);
+    }
 
     private void MapGames(WebApplication app)
     {
         app.MapPost("/dalratro/status", async (HttpContext c) =>
         {
             if (GameAt(c) is not { } game) return Results.NotFound();
-            var me = ByToken(Str(await BodyAsync(c), "accessToken"));
+            var me = ByTokenOrCode(Str(await BodyAsync(c), "accessToken"));
             return Json(new
             {
                 authenticated = me != null, tester = me?.Tester ?? false,
@@ -33,7 +42,8 @@ public sealed partial class HubStandIn
             var token = Str(body, "accessToken") ?? Str(body, "access_token");
             Player? me;
             lock (_gate)
-                me = ByToken(token) ?? (token != null && _launchCodes.Remove(token, out var code) && code.Resource == game.Value.Resource ? code.Player : null);
+                me = ByToken(token) ?? (token != null && _launchCodes.Remove(token, out var code) && code.Resource == game.Value.Resource
+                    && code.Until > DateTimeOffset.UtcNow ? code.Player : null);
             if (me == null) return Json(new { reason = "invalid_token", error = "invalid_token" }, 401);
             if (me.Banned) return Json(new { reason = "banned", error = "banned" }, 403);
             if (game.Value.Kind != "web") return Json(new { ticket = Random(16), launchKey = Random(16) });
@@ -47,8 +57,8 @@ public sealed partial class HubStandIn
             var resource = Str(await BodyAsync(c), "game");
             if (!Games.Values.Any(g => g.Resource == resource)) return Json(new { status = "unknown_game" }, 404);
             if (me.Banned) return Json(new { status = "forbidden" }, 403);
-            var code = Random(20);
-            lock (_gate) _launchCodes[code] = (me, resource!);
+            var code = "hhl_" + Random(20);
+            lock (_gate) _launchCodes[code] = (me, resource!, DateTimeOffset.UtcNow.AddMinutes(2));
             return Json(new { status = "ok", code });
         });
     }

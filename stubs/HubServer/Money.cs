@@ -54,10 +54,10 @@ public sealed partial class HubStandIn
 
     private void MapMoney(WebApplication app)
     {
-        app.MapGet("/api/v1/hub/balance", (HttpContext c) => Bearer(c) is not { } me ? Unauthorized()
+        app.MapGet("/api/v1/hub/balance", (HttpContext c) => Bearer(c, true) is not { } me ? Unauthorized()
             : Json(new { registered = true, wallets = Wallets(me), topupUrl = Portal + "/topup" }));
 
-        app.MapGet("/api/v1/hub/transfer", (HttpContext c) => Bearer(c) is not { } me ? Unauthorized() : Json(new
+        app.MapGet("/api/v1/hub/transfer", (HttpContext c) => Bearer(c, true) is not { } me ? Unauthorized() : Json(new
         {
             registered = true,
             targets = GoldServers.Select(s => new { server = s.Id, serverName = s.Name, currency = "gold", rate = s.Rate, min = s.Min, max = s.Max, balance = me.Gold }),
@@ -65,7 +65,7 @@ public sealed partial class HubStandIn
 
         app.MapPost("/api/v1/hub/transfer", async (HttpContext c) =>
         {
-            if (Bearer(c) is not { } me) return Unauthorized();
+            if (Bearer(c, true) is not { } me) return Unauthorized();
             var body = await BodyAsync(c);
             var amount = body["amount"]!.GetValue<long>();
             IResult Refuse(string error, int status) => Json(new { status = "failed", error, balance = me.Gold }, status);
@@ -84,7 +84,7 @@ public sealed partial class HubStandIn
             }
         });
 
-        app.MapGet("/api/v1/hub/store", (HttpContext c) => Bearer(c) is not { } me ? Unauthorized() : Json(new
+        app.MapGet("/api/v1/hub/store", (HttpContext c) => Bearer(c, true) is not { } me ? Unauthorized() : Json(new
         {
             registered = true, wallets = Wallets(me),
             stores = new[]
@@ -102,13 +102,13 @@ public sealed partial class HubStandIn
             },
         }));
 
-        app.MapGet("/api/v1/hub/inventory", (HttpContext c) => Bearer(c) is not { } me ? Unauthorized()
+        app.MapGet("/api/v1/hub/inventory", (HttpContext c) => Bearer(c, true) is not { } me ? Unauthorized()
             : Json(new { registered = true, items = me.Inventory.Select(ItemJson).ToList() }));
 
         // Either naming of the body fields: {item, requestKey} or {item_id, request}.
         app.MapPost("/api/v1/hub/store/purchase", async (HttpContext c) =>
         {
-            if (Bearer(c) is not { } me) return Unauthorized();
+            if (Bearer(c, true) is not { } me) return Unauthorized();
             var body = await BodyAsync(c);
             var id = (body["item"] ?? body["item_id"])!.GetValue<int>();
             var quantity = body["quantity"]?.GetValue<int>() ?? 1;
@@ -133,7 +133,7 @@ public sealed partial class HubStandIn
         // Without a server each item goes to the server chosen when it was bought.
         app.MapPost("/api/v1/hub/inventory/send", async (HttpContext c) =>
         {
-            if (Bearer(c) is not { } me) return Unauthorized();
+            if (Bearer(c, true) is not { } me) return Unauthorized();
             var body = await BodyAsync(c);
             var ids = body["items"]!.AsArray().Select(i => i!.GetValue<string>()).ToList();
             var server = Str(body, "server");

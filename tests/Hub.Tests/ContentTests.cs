@@ -60,8 +60,8 @@ public class ContentTests
     public async Task Events_list_page_and_claimed_rewards_stop_being_available()
     {
         var hub = await StandIn.Get();
-        var token = (await hub.SignInAsync("Claimer")).AccessToken;
-        var running = Assert.Single((await EventsClient.FetchListAsync())!, e => e.Status == "active");
+        var token = await hub.CodeAsync((await hub.SignInAsync("Claimer")).AccessToken);
+        var running = Assert.Single((await EventsClient.FetchListAsync(token))!, e => e.Status == "active");
         var page = await EventsClient.FetchEventAsync(running.Code, token);
         Assert.True(page!.Authenticated);
         Assert.Equal(running.Code, page.Event.Code);

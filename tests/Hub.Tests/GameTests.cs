@@ -12,9 +12,11 @@ public class GameTests
         var token = hub.Player.AccessToken;
         var fenix = hub.Game("Fenix").Sso;
         var reborn = hub.Game("ChibiReborn").Sso;
-        Assert.Equal(new GameStatus(true, true, ServerAccess.Open), await GameStatusClient.FetchAsync(fenix.EffectiveStatusUrl, token));
+        // The window asks a game's status with a launch code for that game.
+        var code = await hub.CodeAsync(token);
+        Assert.Equal(new GameStatus(true, true, ServerAccess.Open), await GameStatusClient.FetchAsync(fenix.EffectiveStatusUrl, code));
         Assert.Equal(new GameStatus(false, false, ServerAccess.Technical), await GameStatusClient.FetchAsync(reborn.EffectiveStatusUrl, ""));
-        Assert.Equal(ServerAccess.TesterTechnical, (await GameStatusClient.FetchAsync(reborn.EffectiveStatusUrl, token))!.Access);
+        Assert.Equal(ServerAccess.TesterTechnical, (await GameStatusClient.FetchAsync(reborn.EffectiveStatusUrl, await hub.CodeAsync(token, "ChibiReborn")))!.Access);
 
         var session = await GameSsoClient.StartSessionAsync(fenix, token);
         Assert.Equal(GameSsoClient.Status.Ok, session.Status);
@@ -24,11 +26,10 @@ public class GameTests
         Assert.Equal("s1.reborn.example", new Uri(web.PlayUrl).Host);
         Assert.NotEmpty(web.Cookies!);
 
-        // The launcher may start a game session with a one-time launch code in place of its token.
-        var launch = await GameLaunchClient.GetCodeAsync(token, fenix.Audience);
-        Assert.Equal(GameLaunchClient.Status.Ok, launch.Status);
-        Assert.Equal(GameSsoClient.Status.Ok, (await GameSsoClient.StartSessionAsync(fenix, launch.Code)).Status);
-        Assert.Equal(GameSsoClient.Status.Unauthorized, (await GameSsoClient.StartSessionAsync(fenix, launch.Code)).Status);
+        // The launcher may start a game session with a one-time launch code in place of its token;
+        // the status asked with it left it unused.
+        Assert.Equal(GameSsoClient.Status.Ok, (await GameSsoClient.StartSessionAsync(fenix, code)).Status);
+        Assert.Equal(GameSsoClient.Status.Unauthorized, (await GameSsoClient.StartSessionAsync(fenix, code)).Status);
     }
 
     [Fact]

@@ -1,8 +1,8 @@
 namespace Hub.Tests;
 
 /// <summary>
-/// The portal's balance, transfer, store and inventory, and the coupon wallet. Each test signs in
-/// a player of its own, who starts with 1000 gold and 300 coupons.
+/// The portal's balance, transfer, store and inventory, which the window calls with a launch code,
+/// and the coupon wallet. Each test signs in a player of its own, who starts with 1000 gold and 300 coupons.
 /// </summary>
 public class MoneyTests
 {
@@ -10,7 +10,7 @@ public class MoneyTests
     public async Task Portal_gold_moves_to_a_game_server()
     {
         var hub = await StandIn.Get();
-        var token = (await hub.SignInAsync("Eve")).AccessToken;
+        var token = await hub.CodeAsync((await hub.SignInAsync("Eve")).AccessToken);
         Assert.Equal(1000, (await PortalClient.FetchBalanceAsync(hub.PortalUrl, token))!.Gold);
         var target = (await PortalClient.FetchTransferOptionsAsync(hub.PortalUrl, token))!.Targets[0];
         var moved = await PortalClient.TransferAsync(hub.PortalUrl, token, target, 300);
@@ -22,7 +22,7 @@ public class MoneyTests
     public async Task Store_purchase_is_charged_once_per_request_key_and_the_item_can_be_sent()
     {
         var hub = await StandIn.Get();
-        var token = (await hub.SignInAsync("Gus")).AccessToken;
+        var token = await hub.CodeAsync((await hub.SignInAsync("Gus")).AccessToken);
         var store = await PortalStoreClient.FetchStoreAsync(hub.PortalUrl, token);
         ItemLocale.Apply(store, "en");
         var chest = store!.Stores.SelectMany(s => s.Items).Single(p => p.Name == "Small chest");
@@ -48,7 +48,8 @@ public class MoneyTests
     public async Task Portal_refusals_map_to_their_outcomes_and_charge_nothing()
     {
         var hub = await StandIn.Get();
-        var token = (await hub.SignInAsync("Finn")).AccessToken;
+        var token = await hub.CodeAsync((await hub.SignInAsync("Finn")).AccessToken);
+        // A banned player gets no launch code, and the window sends the account token instead.
         var outlaw = (await hub.SignInAsync("Outlaw")).AccessToken;
         var targets = (await PortalClient.FetchTransferOptionsAsync(hub.PortalUrl, token))!.Targets;
         var (first, second) = (targets[0], targets[1]);

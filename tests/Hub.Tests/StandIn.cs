@@ -13,6 +13,8 @@
  *   hub.PortalUrl       the portal's base address (social "Portal")
  *   hub.Player/Friend   players Raven (a tester) and Sparrow, signed in through
  *                       DalratroAuthClient.LoginAsync and the browser stand-in (stubs/xdg-open)
+ *   hub.CodeAsync(t, g) the launch code that the window sends in place of account token t to game
+ *                       g's status and, for Fenix (the default), to the events and the portal
  *   hub.SignInAsync(n)  signs in player n the same way; a new name registers a fresh player with
  *                       1000 gold, 500 silver, 300 coupons and two event rewards, so a test that
  *                       moves money can start from a known state; "Outlaw" is banned
@@ -60,6 +62,18 @@ internal sealed class StandIn
             Environment.SetEnvironmentVariable("HUB_LOGIN", null);
             SignIns.Release();
         }
+    }
+
+    /// <summary>
+    /// A launch code for the game's audience, as the window's GetGameAccessTokenAsync gets it for a
+    /// desktop account; its StatusTokenAsync sends only a code with the hhl_ prefix.
+    /// </summary>
+    public async Task<string> CodeAsync(string accessToken, string game = "Fenix")
+    {
+        var launch = await GameLaunchClient.GetCodeAsync(accessToken, Game(game).Sso.Audience);
+        Assert.Equal(GameLaunchClient.Status.Ok, launch.Status);
+        Assert.StartsWith("hhl_", launch.Code);
+        return launch.Code;
     }
 
     private static async Task<StandIn> StartAsync()

@@ -45,7 +45,7 @@ public class ViewLogicTests
     {
         var hub = await StandIn.Get();
         var token = (await hub.SignInAsync("Mira")).AccessToken;
-        var state = new HubCurrencyState(() => Task.FromResult<string?>(token), () => Task.FromResult<string?>(token),
+        var state = new HubCurrencyState(() => Task.FromResult<string?>(token), async () => await hub.CodeAsync(token),
             () => hub.PortalUrl, (_, en, _) => en);
         var changes = 0;
         state.Changed += () => changes++;
@@ -88,7 +88,7 @@ public class ViewLogicTests
         var offline = new HubCurrencyState(() => Task.FromResult<string?>(hub.Player.AccessToken),
             () => Task.FromResult<string?>(hub.Player.AccessToken), () => "https://unreachable.invalid", (_, en, _) => en);
         var (target, _) = await new HubCurrencyState(() => Task.FromResult<string?>(hub.Player.AccessToken),
-            () => Task.FromResult<string?>(hub.Player.AccessToken), () => hub.PortalUrl, (_, en, _) => en).LoadTransferTargetAsync();
+            async () => await hub.CodeAsync(hub.Player.AccessToken), () => hub.PortalUrl, (_, en, _) => en).LoadTransferTargetAsync();
         Assert.Equal(CurrencyOpStatus.Unknown, (await offline.TransferPortalAsync(target!, 10)).Status);
     }
 
