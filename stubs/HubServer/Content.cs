@@ -95,7 +95,7 @@ public sealed partial class HubStandIn
             launcher = Games.ToDictionary(g => g.Key, g => LauncherEntry(g.Key, g.Value, flash.GetValueOrDefault(g.Key), releaseKey)),
             social = new Dictionary<string, string>
             {
-                ["Portal"] = Portal, ["Site"] = Portal + "/", ["Telegram"] = Portal + "/go/telegram", ["Discord"] = Portal + "/go/discord",
+                ["Portal"] = Portal, ["Web"] = Portal + "/", ["Telegram"] = Portal + "/go/telegram", ["Discord"] = Portal + "/go/discord",
             },
             hubAssets = new { version = "1", baseUrl = HubSite + "/assets" },
             hubUpdate = SeedHubUpdate(),
@@ -109,7 +109,7 @@ public sealed partial class HubStandIn
                     url = Portal + "/news/maintenance-window",
                 },
             },
-            hub = new { mediaUrl = HubSite + "/media" },
+            hub = new { mediaUrl = Launcher + "/media" },
         };
         foreach (var name in new[] { "Raven", "Sparrow", "Outlaw" }) PlayerNamed(name);
         PlayerNamed("Raven").Tester = true;

@@ -13,8 +13,8 @@ public class ContentTests
         Assert.Equal(["Battlecards", "ChibiReborn", "Fenix", "NinjaWars"], info.Launcher.Keys.Order());
         Assert.All(info.Launcher.Values, game => Assert.True(game.Sso.IsComplete));
         Assert.True(info.Launcher["Battlecards"].IsInstalledKind);
-        Assert.Equal("https://portal.example", info.Social["Portal"]);
-        Assert.Equal("https://hub.example/media", HubServices.MediaUrl);
+        Assert.Equal(("https://portal.example", "https://portal.example/"), (info.Social["Portal"], info.Social["Web"]));
+        Assert.Equal("https://v0.launcher-host.example/media", HubServices.MediaUrl);
 
         var dir = Path.Combine(TestHome.Root, "exe");
         Directory.CreateDirectory(dir);
@@ -96,8 +96,8 @@ public class ContentTests
     {
         await StandIn.Get();
         var media = await GameMediaClient.FetchAsync("NinjaWars");
-        Assert.Equal(["https://hub.example/media/NinjaWars/shots/1.png", "https://hub.example/media/NinjaWars/trailer.mp4"], media.Select(m => m.Url));
-        Assert.Equal("https://hub.example/media/NinjaWars/shots/poster.png", media[1].PosterOrThumb);
+        Assert.Equal(["https://v0.launcher-host.example/media/NinjaWars/shots/1.png", "https://v0.launcher-host.example/media/NinjaWars/trailer.mp4"], media.Select(m => m.Url));
+        Assert.Equal("https://v0.launcher-host.example/media/NinjaWars/shots/poster.png", media[1].PosterOrThumb);
         Assert.Empty(await GameMediaClient.FetchAsync("NoSuchGame"));
     }
 }
