@@ -213,7 +213,7 @@ public sealed partial class HubStandIn
 
     private static readonly (string Code, string Project, string Status, int From, int To, string Server)[] Events =
     [
-        ("spring-26", "NinjaWars", "active", -7, 7, "nw-s1"),
+        ("spring-26", "ninjawars", "active", -7, 7, "nw-s1"),
         ("winter-25", "ChibiReborn", "finished", -90, -60, "cr-1"),
     ];
 
@@ -238,7 +238,7 @@ public sealed partial class HubStandIn
         authenticated = me != null,
         rewards = (me?.Rewards ?? []).Select(r => new
         {
-            id = r.Id, @event = new { code = "spring-26", project = "NinjaWars", title = Title("Event spring-26") },
+            id = r.Id, @event = new { code = "spring-26", project = "ninjawars", title = Title("Event spring-26") },
             goal = new { kind = "kills", title = Title("Defeat 100 foes") }, step = r.Step, place = (int?)null,
             earnedAt = Unix(r.Earned), sentAt = r.Sent is { } at ? Unix(at) : (long?)null, claimUntil = Unix(r.Earned.AddDays(30)),
             status = r.Status, server = "nw-s1", prizes = new[] { new { kind = "item", item = "chest_small", label = "Small chest", count = r.Step } },

@@ -62,6 +62,8 @@ public class ContentTests
         var hub = await StandIn.Get();
         var token = await hub.CodeAsync((await hub.SignInAsync("Claimer")).AccessToken);
         var running = Assert.Single((await EventsClient.FetchListAsync(token))!, e => e.Status == "active");
+        // The window gives Ninja Wars the events and rewards of the game code "ninjawars".
+        Assert.Equal("ninjawars", running.Project);
         var page = await EventsClient.FetchEventAsync(running.Code, token);
         Assert.True(page!.Authenticated);
         Assert.Equal(running.Code, page.Event.Code);
@@ -70,6 +72,7 @@ public class ContentTests
 
         var inventory = await EventsClient.FetchInventoryAsync(token);
         Assert.Equal(2, inventory!.AvailableCount);
+        Assert.All(inventory.Rewards, r => Assert.Equal("ninjawars", r.Event.Project));
         var first = inventory.Rewards[0].Id;
         var claimed = await EventsClient.ClaimAsync(token, [first]);
         Assert.Equal((1, "sent", 1), (claimed!.Sent, claimed.Rewards.Single(r => r.Id == first).Status, claimed.AvailableCount));
