@@ -33,7 +33,7 @@ public sealed partial class HubStandIn
     private static readonly Dictionary<string, GameDef> Games = new()
     {
         ["Fenix"] = new("fenix.example", "fenix", "hub-fenix", "Fenix", ["chibininja"], "flash", [("fx-s1", "Fenix S1", "open")]),
-        ["NinjaWars"] = new("ninjawars.example", "ninjawars", "hub-ninjawars", "Ninja Wars", ["ninjawars"], "flash",
+        ["NinjaWars"] = new("ninjawars.example", "ninjawars", "hub-ninjawars", "Ninja Wars", ["ninjawars"], "web",
             [("nw-s1", "Ninja Wars S1", "open"), ("nw-s2", "Ninja Wars S2", "technical")]),
         ["ChibiReborn"] = new("s1.reborn.example", "chibireborn", "hub-reborn", "Chibi Reborn", ["chibireborn"], "web", [("cr-1", "Reborn", "technical")]),
         ["Battlecards"] = new("battlecards.example", "battlecards", "hub-battlecards", "Battlecards", ["battlecards"], "installed", [("bc-1", "Battlecards", "open")]),
@@ -82,7 +82,7 @@ public sealed partial class HubStandIn
         var flash = new Dictionary<string, object>();
         var shell = Zip(("Launcher.exe", Bytes(40_000, 1)), ("player.exe", Bytes(60_000, 2)));
         _files["/flash/shell/2.0/shell.zip"] = shell;
-        foreach (var (key, version) in new[] { ("Fenix", "3.1"), ("NinjaWars", "5.2") })
+        foreach (var (key, version) in new[] { ("Fenix", "3.1") })
         {
             var content = Bytes(64_000, key.Length * 7);
             _files[$"/flash/{key}/{version}/content.swf.enc"] = content;
@@ -133,7 +133,7 @@ public sealed partial class HubStandIn
             clientId = game.Client, audience = game.Resource, scope = "openid profile offline_access", redirectPath = "/callback",
             sessionUrl = site + "/dalratro/session", ticketUrl = site + "/dalratro/ticket", statusUrl = site + "/dalratro/status",
         });
-        if (game.Kind == "web") entry["walletGame"] = "chibireborn";
+        if (key == "ChibiReborn") entry["walletGame"] = "chibireborn";
         if (game.Kind == "installed")
         {
             entry["kind"] = "installed";

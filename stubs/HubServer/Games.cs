@@ -2,7 +2,7 @@
  * Plain stand-ins for the game servers, one per game host: the status of its servers for the
  * player, a session for the launcher's token or for a one-time launch code from the portal (a
  * ticket and launch key for the desktop games; a play address and a session cookie for the web
- * game), and the portal's launch codes. A launch code lives two minutes (the launcher reuses one for
+ * games), and the portal's launch codes. A launch code lives two minutes (the launcher reuses one for
  * 90 s): the status, the events and the portal's money services take it as its player's token,
  * and a session uses it up. A banned player is refused everywhere.
  */
@@ -47,7 +47,7 @@ public sealed partial class HubStandIn
             if (me == null) return Json(new { reason = "invalid_token", error = "invalid_token" }, 401);
             if (me.Banned) return Json(new { reason = "banned", error = "banned" }, 403);
             if (game.Value.Kind != "web") return Json(new { ticket = Random(16), launchKey = Random(16) });
-            c.Response.Cookies.Append("reborn_session", Random(16), new CookieOptions { Secure = true, HttpOnly = true, Path = "/" });
+            c.Response.Cookies.Append(game.Value.Resource + "_session", Random(16), new CookieOptions { Secure = true, HttpOnly = true, Path = "/" });
             return Json(new { ok = true, playUrl = $"https://{game.Value.Host}/?app=hub&player={me.PublicId}" });
         });
 

@@ -21,9 +21,9 @@ public class GameTests
         var session = await GameSsoClient.StartSessionAsync(fenix, token);
         Assert.Equal(GameSsoClient.Status.Ok, session.Status);
         Assert.NotEqual(session.Ticket, session.LaunchKey);
-        var web = await WebGameSsoClient.StartSessionAsync(reborn, token);
+        var web = await WebGameSsoClient.StartSessionAsync(hub.Game("NinjaWars").Sso, await hub.CodeAsync(token, "NinjaWars"), "en_us");
         Assert.Equal(GameSsoClient.Status.Ok, web.Status);
-        Assert.Equal("s1.reborn.example", new Uri(web.PlayUrl).Host);
+        Assert.Equal("ninjawars.example", new Uri(web.PlayUrl).Host);
         Assert.NotEmpty(web.Cookies!);
 
         // The launcher may start a game session with a one-time launch code in place of its token;

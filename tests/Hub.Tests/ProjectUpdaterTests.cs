@@ -13,7 +13,7 @@ public class ProjectUpdaterTests
     public async Task Flash_client_downloads_once_and_refuses_a_wrong_hash()
     {
         var hub = await StandIn.Get();
-        const string key = "NinjaWars";
+        const string key = "Fenix";
         var info = hub.Game(key);
         // A game never downloaded has no update to offer.
         Assert.False(ProjectUpdater.IsUpdateAvailable(key, info));
