@@ -16,10 +16,18 @@ namespace HubServer;
 internal sealed record GameDef(string Host, string Resource, string Client, string Title, string[] Slugs, string Kind,
     (string Id, string Name, string State)[] Servers);
 
+/// <summary>
+/// An event: its first goal gives a reward at each 20 of a player's points, five at most, and its
+/// second ranks the players by their points.
+/// </summary>
+internal sealed record EventDef(string Code, string Project, string Status, int From, int To, string Server,
+    string Kind, string Goal, string Prize, string Top, string TopPrize);
+
 /// <summary>An event reward that a player earned; claiming sends it to the game server.</summary>
-internal sealed class Reward(int id, int step)
+internal sealed class Reward(int id, EventDef ev, int step)
 {
     public readonly int Id = id, Step = step;
+    public readonly EventDef Event = ev;
     public readonly DateTimeOffset Earned = DateTimeOffset.UtcNow.AddDays(-1);
     public string Status = "available";
     public DateTimeOffset? Sent;
@@ -211,26 +219,41 @@ public sealed partial class HubStandIn
             : new { title = $"{n.Title} [{l}]", summary = $"{n.Title}: summary [{l}]" }),
     };
 
-    private static readonly (string Code, string Project, string Status, int From, int To, string Server)[] Events =
+    private const int StepPoints = 20, MaxSteps = 5;
+
+    private static readonly EventDef[] Events =
     [
-        ("spring-26", "ninjawars", "active", -7, 7, "nw-s1"),
-        ("winter-25", "ChibiReborn", "finished", -90, -60, "cr-1"),
+        new("spring-26", "ninjawars", "active", -7, 7, "nw-s1", "kills", "Defeat 100 foes", "Small chest", "Top fighters", "Gold chest"),
+        new("winter-25", "ChibiReborn", "finished", -90, -60, "cr-1", "snowballs", "Throw 100 snowballs", "Snow globe", "Top throwers", "Ice crown"),
     ];
 
     private static object Title(string text) => new { ru = text + " (ru)", en = text, zh = text + " (zh)" };
 
-    private static object EventSummary((string Code, string Project, string Status, int From, int To, string Server) e) => new
+    private static object EventSummary(EventDef e) => new
     {
         code = e.Code, project = e.Project, title = Title("Event " + e.Code), banner = $"{Launcher}/events/banners/{e.Code}.png",
         newsUrl = Portal + "/news/" + e.Code, status = e.Status, startsAt = Unix(DateTimeOffset.UtcNow.AddDays(e.From)),
         endsAt = Unix(DateTimeOffset.UtcNow.AddDays(e.To)), testing = false, servers = new[] { e.Server },
     };
 
-    /// <summary>Each new player has earned two steps of the running event's first goal.</summary>
+    /// <summary>Each new player starts with 40 points in the running event: two steps of its first goal.</summary>
     private void GiveRewards(Player player)
     {
-        player.Rewards.Add(new Reward(++_rewardIds, 1));
-        player.Rewards.Add(new Reward(++_rewardIds, 2));
+        foreach (var ev in Events.Where(e => e.Status == "active")) AddPoints(player, ev, 2 * StepPoints);
+    }
+
+    /// <summary>Adds points that a player scored in an event, as its game server reports them.</summary>
+    public void Score(string nickname, string eventCode, long points)
+    {
+        lock (_gate) AddPoints(PlayerNamed(nickname), Events.Single(e => e.Code == eventCode), points);
+    }
+
+    private void AddPoints(Player player, EventDef ev, long points)
+    {
+        var before = player.Scores.GetValueOrDefault(ev.Code);
+        player.Scores[ev.Code] = before + points;
+        for (var step = Math.Min(before / StepPoints, MaxSteps) + 1; step <= Math.Min(player.Scores[ev.Code] / StepPoints, MaxSteps); step++)
+            player.Rewards.Add(new Reward(++_rewardIds, ev, (int)step));
     }
 
     private object Inventory(Player? me, int sent = 0) => new
@@ -238,10 +261,11 @@ public sealed partial class HubStandIn
         authenticated = me != null,
         rewards = (me?.Rewards ?? []).Select(r => new
         {
-            id = r.Id, @event = new { code = "spring-26", project = "ninjawars", title = Title("Event spring-26") },
-            goal = new { kind = "kills", title = Title("Defeat 100 foes") }, step = r.Step, place = (int?)null,
+            id = r.Id, @event = new { code = r.Event.Code, project = r.Event.Project, title = Title("Event " + r.Event.Code) },
+            goal = new { kind = r.Event.Kind, title = Title(r.Event.Goal) }, step = r.Step, place = (int?)null,
             earnedAt = Unix(r.Earned), sentAt = r.Sent is { } at ? Unix(at) : (long?)null, claimUntil = Unix(r.Earned.AddDays(30)),
-            status = r.Status, server = "nw-s1", prizes = new[] { new { kind = "item", item = "chest_small", label = "Small chest", count = r.Step } },
+            status = r.Status, server = r.Event.Server,
+            prizes = new[] { new { kind = "item", item = r.Event.Prize.ToLowerInvariant().Replace(' ', '_'), label = r.Event.Prize, count = r.Step } },
         }),
         sent, failed = 0,
     };
@@ -263,30 +287,33 @@ public sealed partial class HubStandIn
                 case "list":
                     return Json(new { events = Events.Select(EventSummary) });
                 case "event":
-                    if (Events.FirstOrDefault(e => e.Code == Str(body, "code")) is not { Code: not null } ev) return Json(new { error = "not_found" }, 404);
+                    if (Events.FirstOrDefault(e => e.Code == Str(body, "code")) is not { } ev) return Json(new { error = "not_found" }, 404);
                     lock (_gate)
                     {
+                        var score = me?.Scores.GetValueOrDefault(ev.Code) ?? 0;
+                        var earned = me?.Rewards.Where(r => r.Event == ev).ToList() ?? [];
                         var my = me == null ? null : new
                         {
-                            value = 40, completed = false, steps = me.Rewards.Count,
-                            rewards = me.Rewards.Select(r => new { step = r.Step, place = (int?)null, status = r.Status }),
+                            value = score, completed = score >= StepPoints * MaxSteps, steps = earned.Count,
+                            rewards = earned.Select(r => new { step = r.Step, place = (int?)null, status = r.Status }),
                         };
-                        var top = new[] { ("Raven", 900), ("Sparrow", 750), ("Outlaw", 600) }
-                            .Select((p, i) => new { place = i + 1, name = p.Item1, value = (long)p.Item2 }).ToList();
+                        // Every player with points in the event, the most first.
+                        var ranked = _players.Where(p => p.Scores.ContainsKey(ev.Code)).OrderByDescending(p => p.Scores[ev.Code]).ToList();
+                        var top = ranked.Select((p, i) => new { place = i + 1, name = p.Nickname, value = p.Scores[ev.Code] }).ToList();
                         return Json(new
                         {
                             @event = EventSummary(ev), authenticated = me != null,
                             goals = new[]
                             {
-                                new { id = 1, kind = "kills", title = Title("Defeat 100 foes"), target = 100, repeatEvery = (int?)20, repeatMax = (int?)5,
-                                    prizes = new[] { new { kind = "item", label = "Small chest", placeFrom = (int?)null, placeTo = (int?)null, count = 1 } }, my = (object?)my },
-                                new { id = 2, kind = "top", title = Title("Top fighters"), target = 0, repeatEvery = (int?)null, repeatMax = (int?)null,
-                                    prizes = new[] { new { kind = "item", label = "Gold chest", placeFrom = (int?)1, placeTo = (int?)3, count = 1 } }, my = (object?)null },
+                                new { id = 1, kind = ev.Kind, title = Title(ev.Goal), target = StepPoints * MaxSteps, repeatEvery = (int?)StepPoints, repeatMax = (int?)MaxSteps,
+                                    prizes = new[] { new { kind = "item", label = ev.Prize, placeFrom = (int?)null, placeTo = (int?)null, count = 1 } }, my = (object?)my },
+                                new { id = 2, kind = "top", title = Title(ev.Top), target = 0, repeatEvery = (int?)null, repeatMax = (int?)null,
+                                    prizes = new[] { new { kind = "item", label = ev.TopPrize, placeFrom = (int?)1, placeTo = (int?)3, count = 1 } }, my = (object?)null },
                             },
                             tops = new[]
                             {
-                                new { goalId = 2, title = Title("Top fighters"), server = ev.Server, prizePlaces = 3, places = top,
-                                    my = me == null ? null : top.FirstOrDefault(t => t.name == me.Nickname) ?? new { place = 17, name = me.Nickname, value = 40L } },
+                                new { goalId = 2, title = Title(ev.Top), server = ev.Server, prizePlaces = 3, places = top.Take(10),
+                                    my = me == null ? null : top.FirstOrDefault(t => t.name == me.Nickname) },
                             },
                         });
                     }

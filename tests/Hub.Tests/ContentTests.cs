@@ -82,6 +82,26 @@ public class ContentTests
     }
 
     [Fact]
+    public async Task Event_ranks_the_players_by_their_points_in_that_event()
+    {
+        var hub = await StandIn.Get();
+        var bee = await hub.CodeAsync((await hub.SignInAsync("Bee")).AccessToken);
+        await hub.SignInAsync("Ace");
+        hub.Server.Score("Bee", "spring-26", 500);
+        hub.Server.Score("Ace", "spring-26", 700);
+        var page = (await EventsClient.FetchEventAsync("spring-26", bee))!;
+        var top = Assert.Single(page.Tops);
+        Assert.Equal([("Ace", 740L), ("Bee", 540L)], top.Places.Take(2).Select(p => (p.Name, p.Value)));
+        Assert.Equal((2, 540L), (top.My!.Place, top.My.Value));
+        Assert.Equal((540L, 5), (page.Goals[0].My!.Value, page.Goals[0].My!.Steps));
+
+        // Another event has goals of its own, and no one has points in it yet.
+        var other = (await EventsClient.FetchEventAsync("winter-25", bee))!;
+        Assert.NotEqual(page.Goals[0].Title.En, other.Goals[0].Title.En);
+        Assert.Equal((0, null, 0L), (other.Tops[0].Places.Count, other.Tops[0].My, other.Goals[0].My!.Value));
+    }
+
+    [Fact]
     public async Task Hub_assets_download_once_and_then_only_what_is_missing()
     {
         var hub = await StandIn.Get();
