@@ -76,6 +76,22 @@ public class AccountTests
     }
 
     [Fact]
+    public async Task Friend_requests_stop_at_fifty_pending_but_one_received_can_be_accepted()
+    {
+        var hub = await StandIn.Get();
+        var asker = (await hub.SignInAsync("Asker")).AccessToken;
+        for (var i = 1; i <= 50; i++)
+        {
+            await hub.SignInAsync("Pal" + i);
+            Assert.Equal(FriendAddResult.Outgoing, await FriendsClient.AddAsync(asker, null, "Pal" + i));
+        }
+        var last = (await hub.SignInAsync("Pal51")).AccessToken;
+        Assert.Equal(FriendAddResult.Limit, await FriendsClient.AddAsync(asker, null, "Pal51"));
+        Assert.Equal(FriendAddResult.Outgoing, await FriendsClient.AddAsync(last, null, "Asker"));
+        Assert.Equal(FriendAddResult.Friend, await FriendsClient.AddAsync(asker, null, "Pal51"));
+    }
+
+    [Fact]
     public async Task Public_profile_shows_what_its_owner_allows()
     {
         var hub = await StandIn.Get();
