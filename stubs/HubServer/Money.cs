@@ -120,7 +120,7 @@ public sealed partial class HubStandIn
                 (int, object) Answer(int status, object reply) => me.Purchases[key] = (status, reply);
                 var (status, reply) = me.Banned ? Answer(403, new { status = "failed", error = "banned" })
                     : Products.FirstOrDefault(p => p.Id == id) is not { Id: > 0 } product ? Answer(404, new { status = "failed", error = "not_found" })
-                    : Str(body, "currency") is { } currency && currency != product.Currency || quantity is < 1 or > 99
+                    : Str(body, "currency") is { } currency && currency != product.Currency || quantity is < 1 or > 1000
                       || server != null && !GoldServers.Any(s => s.Id == server)
                         ? Answer(422, new { status = "failed", error = "invalid_request" })
                     : product.Price * quantity > (product.Currency == "gold" ? me.Gold : me.Silver)

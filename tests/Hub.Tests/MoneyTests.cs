@@ -63,9 +63,12 @@ public class MoneyTests
 
         var products = (await PortalStoreClient.FetchStoreAsync(hub.PortalUrl, token))!.Stores.SelectMany(s => s.Items).ToList();
         var dear = products.MaxBy(p => p.Prices[0].Price)!;
-        Task<PortalStoreOutcome> Buy(string who, int id, string currency)
-            => PortalStoreClient.PurchaseAsync(hub.PortalUrl, who, id, currency, null, 1, Guid.NewGuid()).ContinueWith(t => t.Result.Outcome);
+        Task<PortalStoreOutcome> Buy(string who, int id, string currency, int quantity = 1)
+            => PortalStoreClient.PurchaseAsync(hub.PortalUrl, who, id, currency, null, quantity, Guid.NewGuid()).ContinueWith(t => t.Result.Outcome);
         Assert.Equal(PortalStoreOutcome.Insufficient, await Buy(token, dear.Id, dear.Prices[0].Currency));
+        // The store's drawer sends up to 1000 at once; so many of the cheapest cost more than the player has.
+        var cheap = products.MinBy(p => p.Prices[0].Price)!;
+        Assert.Equal(PortalStoreOutcome.Insufficient, await Buy(token, cheap.Id, cheap.Prices[0].Currency, 1000));
         Assert.Equal(PortalStoreOutcome.Rejected, await Buy(token, dear.Id, "rubies"));
         Assert.Equal(PortalStoreOutcome.NotFound, await Buy(token, 999, "gold"));
         Assert.Equal(PortalStoreOutcome.Banned, await Buy(outlaw, dear.Id, dear.Prices[0].Currency));
