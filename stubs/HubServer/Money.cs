@@ -105,14 +105,14 @@ public sealed partial class HubStandIn
         app.MapGet("/api/v1/hub/inventory", (HttpContext c) => Bearer(c, true) is not { } me ? Unauthorized()
             : Json(new { registered = true, items = me.Inventory.Select(ItemJson).ToList() }));
 
-        // Either naming of the body fields: {item, requestKey} or {item_id, request}.
+        // The store's drawer buys 1 to 1000 at once.
         app.MapPost("/api/v1/hub/store/purchase", async (HttpContext c) =>
         {
             if (Bearer(c, true) is not { } me) return Unauthorized();
             var body = await BodyAsync(c);
-            var id = (body["item"] ?? body["item_id"])!.GetValue<int>();
+            var id = body["item"]!.GetValue<int>();
             var quantity = body["quantity"]?.GetValue<int>() ?? 1;
-            var key = Str(body, "requestKey") ?? Str(body, "request") ?? throw new FormatException("request key");
+            var key = Str(body, "requestKey") ?? throw new FormatException("request key");
             var server = Str(body, "server");
             lock (_gate)
             {
@@ -201,7 +201,7 @@ public sealed partial class HubStandIn
                 (int Status, object Body) answer = target == null ? (422, new { status = "unknown_target" })
                     : coupons < 1 ? (422, new { status = "invalid_amount" })
                     : coupons > me.Coupons ? (409, new { status = "insufficient_balance", balance = me.Coupons })
-                    : (200, Move(me, target, coupons));
+                    : (200, Move(me, coupons));
                 me.Transfers[key] = answer;
                 return Json(answer.Body, answer.Status);
             }
@@ -217,10 +217,9 @@ public sealed partial class HubStandIn
         return new { status = "ok", item = item.Id, balance = currency == "gold" ? me.Gold : me.Silver };
     }
 
-    private static object Move(Player me, string target, int coupons)
+    private static object Move(Player me, int coupons)
     {
         me.Coupons -= coupons;
-        me.GameCoupons[target] = me.GameCoupons.GetValueOrDefault(target) + coupons;
         return new { status = "ok", balance = me.Coupons, transfer = new { status = "credited" } };
     }
 }
