@@ -17,8 +17,8 @@
  *                       g's status and, for Fenix (the default), to the events and the portal
  *   hub.SignInAsync(n)  signs in player n the same way; a new name registers a fresh player with
  *                       1000 gold, 500 silver, 300 coupons and 40 points in the running event (two
- *                       rewards), so a test that
- *                       moves money can start from a known state; "Outlaw" is banned
+ *                       rewards), so a test that moves money can start from a known state; "Outlaw"
+ *                       is banned
  *   hub.Server          the stand-in itself: PublishRelease(...) publishes the next release of the
  *                       installed game (Battlecards), ChunkRequests counts chunk downloads,
  *                       Score(n, e, p) adds p points to player n in event e as its game server would
