@@ -298,8 +298,8 @@ public sealed partial class HubStandIn
                             rewards = earned.Select(r => new { step = r.Step, place = (int?)null, status = r.Status }),
                         };
                         // Every player with points in the event, the most first.
-                        var ranked = _players.Where(p => p.Scores.ContainsKey(ev.Code)).OrderByDescending(p => p.Scores[ev.Code]).ToList();
-                        var top = ranked.Select((p, i) => new { place = i + 1, name = p.Nickname, value = p.Scores[ev.Code] }).ToList();
+                        var top = _players.Where(p => p.Scores.ContainsKey(ev.Code)).OrderByDescending(p => p.Scores[ev.Code])
+                            .Select((p, i) => new { place = i + 1, name = p.Nickname, value = p.Scores[ev.Code] }).ToList();
                         return Json(new
                         {
                             @event = EventSummary(ev), authenticated = me != null,
