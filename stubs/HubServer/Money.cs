@@ -54,10 +54,10 @@ public sealed partial class HubStandIn
 
     private void MapMoney(WebApplication app)
     {
-        app.MapGet("/api/v1/hub/balance", (HttpContext c) => Bearer(c) is not { } me ? Unauthorized()
+        app.MapGet("/api/v1/hub/balance", (HttpContext c) => Bearer(c, true) is not { } me ? Unauthorized()
             : Json(new { registered = true, wallets = Wallets(me), topupUrl = Portal + "/topup" }));
 
-        app.MapGet("/api/v1/hub/transfer", (HttpContext c) => Bearer(c) is not { } me ? Unauthorized() : Json(new
+        app.MapGet("/api/v1/hub/transfer", (HttpContext c) => Bearer(c, true) is not { } me ? Unauthorized() : Json(new
         {
             registered = true,
             targets = GoldServers.Select(s => new { server = s.Id, serverName = s.Name, currency = "gold", rate = s.Rate, min = s.Min, max = s.Max, balance = me.Gold }),
@@ -65,7 +65,7 @@ public sealed partial class HubStandIn
 
         app.MapPost("/api/v1/hub/transfer", async (HttpContext c) =>
         {
-            if (Bearer(c) is not { } me) return Unauthorized();
+            if (Bearer(c, true) is not { } me) return Unauthorized();
             var body = await BodyAsync(c);
             var amount = body["amount"]!.GetValue<long>();
             IResult Refuse(string error, int status) => Json(new { status = "failed", error, balance = me.Gold }, status);
@@ -84,7 +84,7 @@ public sealed partial class HubStandIn
             }
         });
 
-        app.MapGet("/api/v1/hub/store", (HttpContext c) => Bearer(c) is not { } me ? Unauthorized() : Json(new
+        app.MapGet("/api/v1/hub/store", (HttpContext c) => Bearer(c, true) is not { } me ? Unauthorized() : Json(new
         {
             registered = true, wallets = Wallets(me),
             stores = new[]
@@ -102,17 +102,17 @@ public sealed partial class HubStandIn
             },
         }));
 
-        app.MapGet("/api/v1/hub/inventory", (HttpContext c) => Bearer(c) is not { } me ? Unauthorized()
+        app.MapGet("/api/v1/hub/inventory", (HttpContext c) => Bearer(c, true) is not { } me ? Unauthorized()
             : Json(new { registered = true, items = me.Inventory.Select(ItemJson).ToList() }));
 
-        // Either naming of the body fields: {item, requestKey} or {item_id, request}.
+        // The store's drawer buys 1 to 1000 at once.
         app.MapPost("/api/v1/hub/store/purchase", async (HttpContext c) =>
         {
-            if (Bearer(c) is not { } me) return Unauthorized();
+            if (Bearer(c, true) is not { } me) return Unauthorized();
             var body = await BodyAsync(c);
-            var id = (body["item"] ?? body["item_id"])!.GetValue<int>();
+            var id = body["item"]!.GetValue<int>();
             var quantity = body["quantity"]?.GetValue<int>() ?? 1;
-            var key = Str(body, "requestKey") ?? Str(body, "request") ?? throw new FormatException("request key");
+            var key = Str(body, "requestKey") ?? throw new FormatException("request key");
             var server = Str(body, "server");
             lock (_gate)
             {
@@ -120,7 +120,7 @@ public sealed partial class HubStandIn
                 (int, object) Answer(int status, object reply) => me.Purchases[key] = (status, reply);
                 var (status, reply) = me.Banned ? Answer(403, new { status = "failed", error = "banned" })
                     : Products.FirstOrDefault(p => p.Id == id) is not { Id: > 0 } product ? Answer(404, new { status = "failed", error = "not_found" })
-                    : Str(body, "currency") is { } currency && currency != product.Currency || quantity is < 1 or > 99
+                    : Str(body, "currency") is { } currency && currency != product.Currency || quantity is < 1 or > 1000
                       || server != null && !GoldServers.Any(s => s.Id == server)
                         ? Answer(422, new { status = "failed", error = "invalid_request" })
                     : product.Price * quantity > (product.Currency == "gold" ? me.Gold : me.Silver)
@@ -133,7 +133,7 @@ public sealed partial class HubStandIn
         // Without a server each item goes to the server chosen when it was bought.
         app.MapPost("/api/v1/hub/inventory/send", async (HttpContext c) =>
         {
-            if (Bearer(c) is not { } me) return Unauthorized();
+            if (Bearer(c, true) is not { } me) return Unauthorized();
             var body = await BodyAsync(c);
             var ids = body["items"]!.AsArray().Select(i => i!.GetValue<string>()).ToList();
             var server = Str(body, "server");
@@ -201,7 +201,7 @@ public sealed partial class HubStandIn
                 (int Status, object Body) answer = target == null ? (422, new { status = "unknown_target" })
                     : coupons < 1 ? (422, new { status = "invalid_amount" })
                     : coupons > me.Coupons ? (409, new { status = "insufficient_balance", balance = me.Coupons })
-                    : (200, Move(me, target, coupons));
+                    : (200, Move(me, coupons));
                 me.Transfers[key] = answer;
                 return Json(answer.Body, answer.Status);
             }
@@ -217,10 +217,9 @@ public sealed partial class HubStandIn
         return new { status = "ok", item = item.Id, balance = currency == "gold" ? me.Gold : me.Silver };
     }
 
-    private static object Move(Player me, string target, int coupons)
+    private static object Move(Player me, int coupons)
     {
         me.Coupons -= coupons;
-        me.GameCoupons[target] = me.GameCoupons.GetValueOrDefault(target) + coupons;
         return new { status = "ok", balance = me.Coupons, transfer = new { status = "credited" } };
     }
 }

@@ -13,8 +13,8 @@ public class ContentTests
         Assert.Equal(["Battlecards", "ChibiReborn", "Fenix", "NinjaWars"], info.Launcher.Keys.Order());
         Assert.All(info.Launcher.Values, game => Assert.True(game.Sso.IsComplete));
         Assert.True(info.Launcher["Battlecards"].IsInstalledKind);
-        Assert.Equal("https://portal.example", info.Social["Portal"]);
-        Assert.Equal("https://hub.example/media", HubServices.MediaUrl);
+        Assert.Equal(("https://portal.example", "https://portal.example/"), (info.Social["Portal"], info.Social["Web"]));
+        Assert.Equal("https://v0.launcher-host.example/media", HubServices.MediaUrl);
 
         var dir = Path.Combine(TestHome.Root, "exe");
         Directory.CreateDirectory(dir);
@@ -60,8 +60,10 @@ public class ContentTests
     public async Task Events_list_page_and_claimed_rewards_stop_being_available()
     {
         var hub = await StandIn.Get();
-        var token = (await hub.SignInAsync("Claimer")).AccessToken;
-        var running = Assert.Single((await EventsClient.FetchListAsync())!, e => e.Status == "active");
+        var token = await hub.CodeAsync((await hub.SignInAsync("Claimer")).AccessToken);
+        var running = Assert.Single((await EventsClient.FetchListAsync(token))!, e => e.Status == "active");
+        // The window gives Ninja Wars the events and rewards of the game code "ninjawars".
+        Assert.Equal("ninjawars", running.Project);
         var page = await EventsClient.FetchEventAsync(running.Code, token);
         Assert.True(page!.Authenticated);
         Assert.Equal(running.Code, page.Event.Code);
@@ -70,12 +72,33 @@ public class ContentTests
 
         var inventory = await EventsClient.FetchInventoryAsync(token);
         Assert.Equal(2, inventory!.AvailableCount);
+        Assert.All(inventory.Rewards, r => Assert.Equal("ninjawars", r.Event.Project));
         var first = inventory.Rewards[0].Id;
         var claimed = await EventsClient.ClaimAsync(token, [first]);
         Assert.Equal((1, "sent", 1), (claimed!.Sent, claimed.Rewards.Single(r => r.Id == first).Status, claimed.AvailableCount));
         Assert.Equal(0, (await EventsClient.ClaimAsync(token, [first]))!.Sent);
         Assert.Equal(0, (await EventsClient.ClaimAsync(token, null))!.AvailableCount);
         Assert.False((await EventsClient.FetchInventoryAsync("stale-token"))!.Authenticated);
+    }
+
+    [Fact]
+    public async Task Event_ranks_the_players_by_their_points_in_that_event()
+    {
+        var hub = await StandIn.Get();
+        var bee = await hub.CodeAsync((await hub.SignInAsync("Bee")).AccessToken);
+        await hub.SignInAsync("Ace");
+        hub.Server.Score("Bee", "spring-26", 500);
+        hub.Server.Score("Ace", "spring-26", 700);
+        var page = (await EventsClient.FetchEventAsync("spring-26", bee))!;
+        var top = Assert.Single(page.Tops);
+        Assert.Equal([("Ace", 740L), ("Bee", 540L)], top.Places.Take(2).Select(p => (p.Name, p.Value)));
+        Assert.Equal((2, 540L), (top.My!.Place, top.My.Value));
+        Assert.Equal((540L, 5), (page.Goals[0].My!.Value, page.Goals[0].My!.Steps));
+
+        // Another event has goals of its own, and no one has points in it yet.
+        var other = (await EventsClient.FetchEventAsync("winter-25", bee))!;
+        Assert.NotEqual(page.Goals[0].Title.En, other.Goals[0].Title.En);
+        Assert.Equal((0, null, 0L), (other.Tops[0].Places.Count, other.Tops[0].My, other.Goals[0].My!.Value));
     }
 
     [Fact]
@@ -96,8 +119,8 @@ public class ContentTests
     {
         await StandIn.Get();
         var media = await GameMediaClient.FetchAsync("NinjaWars");
-        Assert.Equal(["https://hub.example/media/NinjaWars/shots/1.png", "https://hub.example/media/NinjaWars/trailer.mp4"], media.Select(m => m.Url));
-        Assert.Equal("https://hub.example/media/NinjaWars/shots/poster.png", media[1].PosterOrThumb);
+        Assert.Equal(["https://v0.launcher-host.example/media/NinjaWars/shots/1.png", "https://v0.launcher-host.example/media/NinjaWars/trailer.mp4"], media.Select(m => m.Url));
+        Assert.Equal("https://v0.launcher-host.example/media/NinjaWars/shots/poster.png", media[1].PosterOrThumb);
         Assert.Empty(await GameMediaClient.FetchAsync("NoSuchGame"));
     }
 }
