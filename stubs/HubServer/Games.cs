@@ -31,7 +31,8 @@ public sealed partial class HubStandIn
             return Json(new
             {
                 authenticated = me != null, tester = me?.Tester ?? false,
-                servers = game.Value.Servers.Select(s => new { id = s.Id, state = s.State }),
+                // A banned player finds every server closed.
+                servers = game.Value.Servers.Select(s => new { id = s.Id, state = me?.Banned == true ? "closed" : s.State }),
             });
         });
 

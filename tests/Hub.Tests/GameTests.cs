@@ -45,6 +45,8 @@ public class GameTests
         Assert.Equal((GameSsoClient.Status.Blocked, "banned"), await GameSsoClient.StartSessionAsync(fenix, outlaw).ContinueWith(t => (t.Result.Status, t.Result.Reason)));
         Assert.Equal((GameSsoClient.Status.Blocked, "banned"), await WebGameSsoClient.StartSessionAsync(reborn, outlaw).ContinueWith(t => (t.Result.Status, t.Result.Reason)));
         Assert.Equal(GameLaunchClient.Status.Forbidden, (await GameLaunchClient.GetCodeAsync(outlaw, fenix.Audience)).Status);
+        // With a game's own tokens the status knows the player: a banned one finds the servers closed.
+        Assert.Equal(ServerAccess.Closed, (await GameStatusClient.FetchAsync(fenix.EffectiveStatusUrl, outlaw))!.Access);
         Assert.Equal(GameLaunchClient.Status.Unsupported, (await GameLaunchClient.GetCodeAsync(hub.Player.AccessToken, "no-such-game")).Status);
     }
 
