@@ -1,9 +1,7 @@
 /*
  * One news article read inside the hub: cover, tag and date, title and the body, with the other
- * news beside it. The body is the site's raw JSON: a string is shown as paragraphs, an array (or
- * an object with "blocks") as one block per entry, where a block is a string or an object with a
- * "type" (heading, image, link or button, list; anything else is a paragraph of its "text"). A block
- * of unknown shape falls back to its text. Links and the site address go back to the window.
+ * news beside it. The body is the site's raw JSON: a string is shown as paragraphs, an array as one
+ * paragraph per string or per block's "text". The site address goes back to the window.
  */
 using System.Text.Json;
 using System.Windows;
@@ -20,6 +18,7 @@ public partial class NewsArticleView : UserControl
     private string _locale = "ru";
 
     internal event Action? BackRequested;
+    /// <summary>The window listens for links; the body, paragraphs only, raises none.</summary>
     internal event Action<string>? LinkRequested;
     /// <summary>The article's address on the site.</summary>
     internal event Action<string>? OpenInBrowserRequested;
@@ -94,70 +93,16 @@ public partial class NewsArticleView : UserControl
 
     private void RenderBody(JsonElement body)
     {
-        switch (body.ValueKind)
-        {
-            case JsonValueKind.String:
-                foreach (var part in (body.GetString() ?? "").Split("\n\n", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                    BodyPanel.Children.Add(Paragraph(part));
-                break;
-            case JsonValueKind.Array:
-                foreach (var block in body.EnumerateArray())
-                    Block(block);
-                break;
-            case JsonValueKind.Object:
-                if (body.TryGetProperty("blocks", out var blocks) && blocks.ValueKind == JsonValueKind.Array)
-                    RenderBody(blocks);
-                else
-                    Block(body);
-                break;
-        }
-    }
-
-    private void Block(JsonElement block)
-    {
-        if (block.ValueKind != JsonValueKind.Object)
-        {
-            var plain = block.ValueKind == JsonValueKind.String ? block.GetString() : block.GetRawText();
-            if (!string.IsNullOrWhiteSpace(plain)) BodyPanel.Children.Add(Paragraph(plain));
-            return;
-        }
-        var text = Str(block, "text") ?? Str(block, "content");
-        var url = Absolute(Str(block, "url") ?? Str(block, "src") ?? Str(block, "href"));
-        switch (Str(block, "type"))
-        {
-            case "heading" or "header" or "h1" or "h2" or "h3":
-                var heading = DesktopUi.Text(text ?? "", 20, Brushes.White, true);
-                heading.Margin = new Thickness(0, 12, 0, 10);
-                BodyPanel.Children.Add(heading);
-                return;
-            case "image" when url != null:
-                var image = new Image { Stretch = Stretch.Uniform, MaxHeight = 520, Margin = new Thickness(0, 6, 0, 6) };
-                RemoteImages.Into(image, url, 1400, 10485760);
-                BodyPanel.Children.Add(image);
-                if ((Str(block, "caption") ?? text) is { } caption)
-                    BodyPanel.Children.Add(Paragraph(caption, DesktopUi.Muted));
-                return;
-            case "link" or "button" when url != null:
-                var link = new Button
-                {
-                    Content = text ?? url,
-                    Style = (Style)FindResource("GameLinkButtonStyle"),
-                    HorizontalAlignment = HorizontalAlignment.Left,
-                    Padding = new Thickness(14, 7, 14, 8),
-                    Margin = new Thickness(0, 0, 0, 14),
-                };
-                link.Click += (_, _) => LinkRequested?.Invoke(url);
-                BodyPanel.Children.Add(link);
-                return;
-            case "list" when block.TryGetProperty("items", out var items) && items.ValueKind == JsonValueKind.Array:
-                foreach (var item in items.EnumerateArray())
-                {
-                    var line = item.ValueKind == JsonValueKind.String ? item.GetString() : Str(item, "text") ?? item.GetRawText();
-                    BodyPanel.Children.Add(Paragraph("•  " + line));
-                }
-                return;
-        }
-        BodyPanel.Children.Add(Paragraph(text ?? block.GetRawText()));
+        if (body.ValueKind == JsonValueKind.String)
+            foreach (var part in (body.GetString() ?? "").Split("\n\n", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                BodyPanel.Children.Add(Paragraph(part));
+        else if (body.ValueKind == JsonValueKind.Array)
+            foreach (var block in body.EnumerateArray())
+            {
+                var text = block.ValueKind == JsonValueKind.String ? block.GetString()
+                    : block.ValueKind == JsonValueKind.Object && block.TryGetProperty("text", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() : null;
+                if (!string.IsNullOrWhiteSpace(text)) BodyPanel.Children.Add(Paragraph(text));
+            }
     }
 
     private static TextBlock Paragraph(string text, Brush? color = null)
@@ -167,16 +112,6 @@ public partial class NewsArticleView : UserControl
         paragraph.Margin = new Thickness(0, 0, 0, 14);
         return paragraph;
     }
-
-    private static string? Str(JsonElement e, string name)
-        => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
-            ? v.GetString() : null;
-
-    /// <summary>A site-relative address is taken relative to the article's own page.</summary>
-    private string? Absolute(string? url)
-        => string.IsNullOrWhiteSpace(url) ? null
-            : Uri.TryCreate(url, UriKind.Absolute, out var abs) ? abs.AbsoluteUri
-            : Uri.TryCreate(_head.Url, UriKind.Absolute, out var page) ? new Uri(page, url).AbsoluteUri : null;
 
     private void BrowserButton_Click(object sender, RoutedEventArgs e) => OpenInBrowserRequested?.Invoke(_head.Url);
     private void AllNewsButton_Click(object sender, RoutedEventArgs e) => AllNewsRequested?.Invoke();
