@@ -28,20 +28,9 @@ internal static class ClientInfoClient
     /// Tries up to <paramref name="attempts"/> times, pausing one second more after each failure;
     /// the last failure reaches the caller.
     /// </summary>
-    public static async Task<ClientInfoResponse> FetchAsync(int attempts)
-    {
-        for (var attempt = 1; ; attempt++)
-        {
-            try
-            {
-                return await FetchAsync();
-            }
-            catch when (attempt < attempts)
-            {
-                await Task.Delay(TimeSpan.FromSeconds(attempt));
-            }
-        }
-    }
+    public static Task<ClientInfoResponse> FetchAsync(int attempts)
+        => HubHttp.RetryAsync(() => FetchAsync(), attempts,
+            Enumerable.Range(1, attempts).Select(s => TimeSpan.FromSeconds(s)).ToArray());
 
     /// <summary>
     /// Локальный файл <c>clientinfo-override.json</c> рядом с exe имеет приоритет над

@@ -52,7 +52,7 @@ internal static class HubContent
     {
         try
         {
-            var raw = Encoding.UTF8.GetString(await GetLimitedAsync(CatalogUrl, MaxCatalogBytes));
+            var raw = Encoding.UTF8.GetString(await HubHttp.GetLimitedAsync(Http, CatalogUrl, MaxCatalogBytes));
             if (raw == _raw) return;
             var catalog = Use(raw);
             foreach (var art in catalog.Games.SelectMany(g => g.Art.Values))
@@ -171,7 +171,7 @@ internal static class HubContent
         if (art.Url == "" || File.Exists(ArtPath(art.Url))) return;
         try
         {
-            var bytes = await GetLimitedAsync(art.Url, MaxArtBytes);
+            var bytes = await HubHttp.GetLimitedAsync(Http, art.Url, MaxArtBytes);
             Directory.CreateDirectory(Path.GetDirectoryName(ArtPath(art.Url))!);
             File.WriteAllBytes(ArtPath(art.Url), bytes);
         }
@@ -179,20 +179,6 @@ internal static class HubContent
         {
             HubLog.Write("content: art " + art.Url + ": " + e.Message);
         }
-    }
-
-    private static async Task<byte[]> GetLimitedAsync(string url, long limit)
-    {
-        using var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
-        response.EnsureSuccessStatusCode();
-        if (response.Content.Headers.ContentLength > limit) throw new InvalidDataException("too large: " + url);
-        await using var stream = await response.Content.ReadAsStreamAsync();
-        using var buffer = new MemoryStream();
-        await HubHttp.CopyWithIdleTimeoutAsync(stream, buffer, total =>
-        {
-            if (total > limit) throw new InvalidDataException("too large: " + url);
-        });
-        return buffer.ToArray();
     }
 
     /// <summary>Apart from the catalogue, so that reading it needs no imaging code.</summary>

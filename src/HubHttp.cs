@@ -1,6 +1,7 @@
 /*
  * The HTTP plumbing shared by the hub's downloaders: a client factory with the hub's user agent,
- * a retry loop with fixed pauses, and a stream copy that fails when the peer goes silent.
+ * a retry loop with fixed pauses, a stream copy that fails when the peer goes silent, and a
+ * download capped at a byte limit.
  */
 using System.IO;
 using System.Net.Http;
@@ -48,29 +49,51 @@ internal static class HubHttp
 
     /// <summary>
     /// Copies the whole stream and reports the bytes copied so far after each block. Throws
-    /// TimeoutException when a read brings nothing for IdleTimeout.
+    /// TimeoutException when a read brings nothing for IdleTimeout. A throttled copy is a game
+    /// download and keeps to the user's speed limit (DownloadThrottle).
     /// </summary>
-    public static async Task CopyWithIdleTimeoutAsync(Stream source, Stream destination, Action<long> copied)
+    public static async Task CopyWithIdleTimeoutAsync(Stream source, Stream destination, Action<long> copied, bool throttled = false)
     {
         var buffer = new byte[81920];
         long total = 0;
-        using var idle = new CancellationTokenSource(IdleTimeout);
         while (true)
         {
             int read;
-            try
+            // A window per read, so time spent writing or throttled is not taken for silence.
+            using (var idle = new CancellationTokenSource(IdleTimeout))
             {
-                read = await source.ReadAsync(buffer, idle.Token);
-            }
-            catch (OperationCanceledException) when (idle.IsCancellationRequested)
-            {
-                throw new TimeoutException("no data for " + IdleTimeout.TotalSeconds + " s");
+                try
+                {
+                    read = await source.ReadAsync(buffer, idle.Token);
+                }
+                catch (OperationCanceledException) when (idle.IsCancellationRequested)
+                {
+                    throw new TimeoutException("no data for " + IdleTimeout.TotalSeconds + " s");
+                }
             }
             if (read == 0) break;
-            idle.CancelAfter(IdleTimeout);
             await destination.WriteAsync(buffer.AsMemory(0, read));
             total += read;
             copied(total);
+            if (throttled) await DownloadThrottle.WaitAsync(read, CancellationToken.None);
         }
+    }
+
+    /// <summary>
+    /// The body at <paramref name="url"/>; a declared or received length over <paramref name="limit"/>
+    /// throws InvalidDataException.
+    /// </summary>
+    public static async Task<byte[]> GetLimitedAsync(HttpClient http, string url, long limit)
+    {
+        using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+        response.EnsureSuccessStatusCode();
+        if (response.Content.Headers.ContentLength > limit) throw new InvalidDataException("too large: " + url);
+        await using var stream = await response.Content.ReadAsStreamAsync();
+        using var buffer = new MemoryStream();
+        await CopyWithIdleTimeoutAsync(stream, buffer, total =>
+        {
+            if (total > limit) throw new InvalidDataException("too large: " + url);
+        });
+        return buffer.ToArray();
     }
 }

@@ -95,19 +95,9 @@ internal static class ProjectUpdater
                 var total = response.Content.Headers.ContentLength;
                 await using var source = await response.Content.ReadAsStreamAsync();
                 await using var file = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None);
-                var buffer = new byte[81920];
-                long received = 0;
                 transfer.Report(new ProjectDownloadProgress(label, 0, total));
-                while (true)
-                {
-                    using var idle = new CancellationTokenSource(HubHttp.IdleTimeout);
-                    var read = await source.ReadAsync(buffer, idle.Token);
-                    if (read == 0) break;
-                    await file.WriteAsync(buffer.AsMemory(0, read));
-                    received += read;
-                    transfer.Report(new ProjectDownloadProgress(label, received, total));
-                    await DownloadThrottle.WaitAsync(read, CancellationToken.None);
-                }
+                await HubHttp.CopyWithIdleTimeoutAsync(source, file,
+                    received => transfer.Report(new ProjectDownloadProgress(label, received, total)), throttled: true);
             }
             if (!DownloadIntegrity.HashMatches(sha256, await DownloadIntegrity.Sha256HexAsync(temp)))
                 throw new InvalidDataException(HubText.Pick(locale,
