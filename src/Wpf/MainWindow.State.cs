@@ -1,6 +1,7 @@
 /*
  * The main window's shared state: the fields, constants and enums that its partial files read.
- * The first group came over from the older one-file window (MainWindow.8.xaml.cs, left out of the
+ * AllGamesKey to EventPageOrder, _currentPageKey to _shownOrder and HubSection's first four
+ * members are copies of those in the older one-file window (MainWindow.8.xaml.cs, left out of the
  * build); the rest the newer files use and nothing declared.
  */
 using System.Windows;
