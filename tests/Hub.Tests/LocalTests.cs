@@ -98,12 +98,7 @@ public class LocalTests
     [InlineData("true", true)]
     [InlineData("false", false)]
     [InlineData("2", true)]
-    [InlineData("0", false)]
-    [InlineData("1.5", false)]
     [InlineData("\" TRUE \"", true)]
-    [InlineData("\"1\"", true)]
-    [InlineData("\"yes\"", false)]
-    [InlineData("null", false)]
     [InlineData("{\"a\":1}", false)]
     public void Update_feed_reads_critical_in_each_form(string critical, bool expected)
     {

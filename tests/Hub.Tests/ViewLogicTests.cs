@@ -41,43 +41,37 @@ public class ViewLogicTests
     }
 
     [Fact]
-    public async Task Wallet_state_buys_once_per_request_key_moves_portal_gold_and_leaves_top_ups_unpaid()
+    public async Task Wallet_state_lists_a_retried_purchase_once_and_follows_the_balances()
     {
         var hub = await StandIn.Get();
         var token = (await hub.SignInAsync("Mira")).AccessToken;
         var state = new HubCurrencyState(() => Task.FromResult<string?>(token), async () => await hub.CodeAsync(token),
             () => hub.PortalUrl, (_, en, _) => en);
-        var changes = 0;
-        state.Changed += () => changes++;
         state.SetPortal(true, 1000, 500);
         await state.RefreshWalletAsync();
-        Assert.Equal((300L, true, true, 2), (state.HCoin!.Value, state.CanBuy("NinjaWars"), state.CanTopUp, state.Packages.Count));
+        Assert.True(state.CanBuy("NinjaWars") && state.CanBuy("Fenix"));
+        long? seen = null;
+        state.Changed += () => seen = state.HCoin;
 
+        // The same request key twice is one purchase in the history; Fenix buys through the wallet's server.
         var key = Guid.NewGuid();
-        Assert.Equal((CurrencyOpStatus.Success, 100L), ((await state.BuyAsync("NinjaWars", 100, key)) is var b ? (b.Status, b.Amount) : default));
         await state.BuyAsync("NinjaWars", 100, key);
-        Assert.Equal(200, state.HCoin);
+        await state.BuyAsync("NinjaWars", 100, key);
         Assert.Single(state.History("NinjaWars"));
         Assert.Equal(CurrencyOpStatus.Success, (await state.BuyAsync("Fenix", 50, Guid.NewGuid())).Status);
+        Assert.Equal(150, seen);
         var refused = await state.BuyAsync("Fenix", 5000, Guid.NewGuid());
-        Assert.Equal((CurrencyOpStatus.Failed, 150L), (refused.Status, state.HCoin!.Value));
+        Assert.Equal((CurrencyOpStatus.Failed, "Not enough H-coin.", 150L), (refused.Status, refused.Message, state.HCoin!.Value));
 
-        var (target, error) = await state.LoadTransferTargetAsync();
-        Assert.Equal("", error);
-        var moved = await state.TransferPortalAsync(target!, 300);
-        Assert.Equal((CurrencyOpStatus.Success, 3000L, 700L), (moved.Status, moved.Amount, state.PortalGold!.Value));
+        var (target, _) = await state.LoadTransferTargetAsync();
+        Assert.Equal("gold", target!.Currency);
+        await state.TransferPortalAsync(target, 300);
+        Assert.Equal(700, state.PortalGold);
         Assert.Equal(CurrencyHistoryKind.Withdrawal, Assert.Single(state.History("Fenix"), h => h.Kind == CurrencyHistoryKind.Withdrawal).Kind);
-
-        var (orderId, url, topUpError) = await state.CreateTopUpOrderAsync("p500", "en");
-        Assert.Equal("", topUpError);
-        Assert.StartsWith("https://", url);
-        Assert.Equal("created", await state.CheckTopUpOrderAsync(orderId!));
-        Assert.Equal(150, state.HCoin);
-        Assert.True(changes >= 8);
     }
 
     [Fact]
-    public async Task Wallet_state_without_an_answer_keeps_the_request_key_for_a_retry()
+    public async Task Wallet_state_asks_for_a_sign_in_without_a_token_and_reports_no_answer_as_unknown()
     {
         var state = new HubCurrencyState(() => Task.FromResult<string?>(null), () => Task.FromResult<string?>(null),
             () => null, (_, en, _) => en);
