@@ -7,14 +7,9 @@ namespace ELLEDEX.CharacterCreation.Character
     {
     }
 
-    /// <summary>A character model that wears a configuration.</summary>
+    /// <summary>A character model. Nothing is drawn here, so a loaded configuration is not kept.</summary>
     public class CustomizableCharacter : MonoBehaviour
     {
-        public CharacterConfiguration Configuration { get; private set; }
-
-        public void LoadConfiguration(CharacterConfiguration _configuration, bool _bApplyImmediately)
-        {
-            Configuration = _configuration;
-        }
+        public void LoadConfiguration(CharacterConfiguration _configuration, bool _bApplyImmediately) { }
     }
 }

@@ -69,7 +69,10 @@ namespace ELLEDEX.Entities
         }
     }
 
-    /// <summary>The side of a player's entity that its player controls: companion, spells and stat modifiers.</summary>
+    /// <summary>
+    /// The side of a player's entity that its player controls: companion and spells. No stat
+    /// modifiers are kept here, so blocking them does nothing.
+    /// </summary>
     public class PlayerEntityController : MonoBehaviour
     {
         [SerializeField] private Entity m_companionEntity;
@@ -77,16 +80,14 @@ namespace ELLEDEX.Entities
         public Entity CurrentPossessedEntity => GetComponent<Entity>();
         public Entity CompanionEntity => m_companionEntity;
         public SpellHandler SpellHandler { get; } = new SpellHandler();
-        public bool bStatModsBlocked { get; private set; }
 
-        public void BlockActiveStatMods() => bStatModsBlocked = true;
-        public void UnblockActiveStatMods() => bStatModsBlocked = false;
+        public void BlockActiveStatMods() { }
+        public void UnblockActiveStatMods() { }
     }
 
+    /// <summary>A player's spells. Nothing here uses consumables, so their usable state is not kept.</summary>
     public class SpellHandler
     {
-        public bool bConsumablesUsable { get; private set; } = true;
-
-        public void SetConsumableUsableState(bool _bUsable) => bConsumablesUsable = _bUsable;
+        public void SetConsumableUsableState(bool _bUsable) { }
     }
 }

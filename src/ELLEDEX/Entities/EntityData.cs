@@ -69,11 +69,9 @@ namespace ELLEDEX.Entities
     {
         public EntityDataSheetInstance(EntityDataSheet _dataSheet)
         {
-            DataSheet = _dataSheet;
             eTier = _dataSheet.eTier;
         }
 
-        public EntityDataSheet DataSheet { get; }
         public EntityDataEnums.Tier eTier { get; private set; }
 
         public void SetEntityTier(EntityDataEnums.Tier _eTier)

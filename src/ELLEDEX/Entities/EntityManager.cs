@@ -14,7 +14,6 @@ namespace ELLEDEX.Entities
         private readonly List<Entity> m_liActiveEntities = new List<Entity>();
 
         public List<Entity> liActivePlayerEntities { get; } = new List<Entity>();
-        public bool bPlayerCombatForced { get; private set; }
 
         internal void RegisterEntity(Entity _entity)
         {
@@ -31,11 +30,8 @@ namespace ELLEDEX.Entities
             liActivePlayerEntities.Remove(_entity);
         }
 
-        /// <summary>Keeps the players in combat state, whether or not an enemy is near.</summary>
-        public void ForcePlayerCombatState(bool _bForce)
-        {
-            bPlayerCombatForced = _bForce;
-        }
+        /// <summary>Called by the arena as a fight starts and ends. No combat state is kept here, so it does nothing.</summary>
+        public void ForcePlayerCombatState(bool _bForce) { }
 
         public Entity SpawnEntity(EntityDataSheet _dataSheet, Transform _tSpawnPoint, Vector3 _v3Offset, Scene _scene)
         {

@@ -11,18 +11,14 @@ namespace ELLEDEX.GameState
             Hub
         }
 
-        public static GameState eGameState { get; private set; }
-
         /// <summary>Set when a game for two players starts.</summary>
         public static bool bPlayingCoop { get; set; }
 
         /// <summary>Raised before the game goes back to the main menu.</summary>
         public static event Action OnBeforeBackToMenu;
 
-        public static void SetGameState(GameState _eGameState)
-        {
-            eGameState = _eGameState;
-        }
+        /// <summary>Nothing here reads the game state, so it is not kept.</summary>
+        public static void SetGameState(GameState _eGameState) { }
     }
 
     /// <summary>Sits in the core scene; once it has started, the scene's managers and players are set up.</summary>
