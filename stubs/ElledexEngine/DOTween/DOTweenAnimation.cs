@@ -15,8 +15,6 @@ namespace DG.Tweening
         private Coroutine m_coroutine;
         private float m_fElapsed;
 
-        public bool isPlaying => m_coroutine != null;
-
         public void DOPlay()
         {
             m_coroutine ??= StartCoroutine(coroPlay());

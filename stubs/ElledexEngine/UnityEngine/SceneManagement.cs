@@ -17,7 +17,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public string name => m_data?.m_strName;
-        public bool isLoaded => m_data != null && m_data.m_bLoaded;
 
         public bool Equals(Scene _other) => ReferenceEquals(m_data, _other.m_data);
         public override bool Equals(object _other) => _other is Scene other && Equals(other);
@@ -30,7 +29,6 @@ namespace UnityEngine.SceneManagement
     internal sealed class SceneData
     {
         public string m_strName;
-        public bool m_bLoaded;
         public readonly List<GameObject> m_liObjects = new List<GameObject>();
     }
 
@@ -66,14 +64,12 @@ namespace UnityEngine.SceneManagement
             {
                 Object.Destroy(gameObject);
             }
-            _scene.m_data.m_bLoaded = false;
             if (s_activeScene == _scene.m_data)
             {
                 s_activeScene = s_liLoadedScenes.FirstOrDefault();
             }
         }
 
-        public static Scene GetActiveScene() => new Scene(s_activeScene);
         public static void SetActiveScene(Scene _scene) => s_activeScene = _scene.m_data;
 
         public static void MoveGameObjectToScene(GameObject _gameObject, Scene _scene)
@@ -90,7 +86,7 @@ namespace UnityEngine.SceneManagement
             SceneData target = s_buildingScene ?? s_activeScene;
             if (target == null)
             {
-                target = s_activeScene = new SceneData { m_strName = "Untitled", m_bLoaded = true };
+                target = s_activeScene = new SceneData { m_strName = "Untitled" };
                 s_liLoadedScenes.Add(target);
             }
             target.m_liObjects.Add(_gameObject);
@@ -116,7 +112,6 @@ namespace UnityEngine.SceneManagement
                 {
                     s_buildingScene = null;
                 }
-                data.m_bLoaded = true;
                 onLoaded?.Invoke(new Scene(data));
             }
         }
