@@ -40,7 +40,6 @@ public sealed class HubWorld
     public static readonly Vector3 SchoolyardSpawn = new(0, 0, -2), NorthPortal = new(0, 0, 10), AtriumArrival = new(0, 0, -7),
         Faction4Arrival = new(0, 0, 1), ArenaCenter = new(0, 0, 20);
 
-    private readonly bool coop;
     private readonly MapMarkerConstants markerConstants;
     private readonly Dictionary<MapMarkerType, Sprite> icons = new();
     private readonly Dictionary<HubRoomType, HubAreaDataSO> areas = new();
@@ -48,11 +47,11 @@ public sealed class HubWorld
     private readonly Dictionary<HubRoomType, List<GameObject>> tileLayouts = new();
     private readonly EntityDataSheet[] bossSheets;
 
-    public HubWorld(string saveFolder, bool coop = true)
+    public HubWorld(string saveFolder)
     {
         EngineLoop.Reset();
         Application.persistentDataPath = saveFolder;
-        GameStateManager.bPlayingCoop = this.coop = coop;
+        GameStateManager.bPlayingCoop = true;
         HubManager.OnHubManagerInitialized += () => HubInitialized = true;
 
         (MapMarkerType Type, int Priority)[] markers = [(MapMarkerType.Obstacled, 0), (MapMarkerType.Schoolmate, 1), (MapMarkerType.Arena, 2),
@@ -205,7 +204,7 @@ public sealed class HubWorld
         managers.AddComponent<CoreSceneInitializer>();
         EntityPossessionManager possession = managers.AddComponent<EntityPossessionManager>();
 
-        Players = Enumerable.Range(0, coop ? 2 : 1).Select(id =>
+        Players = Enumerable.Range(0, 2).Select(id =>
         {
             GameObject player = Child(null, $"Player{id + 1}", new Vector3(100, 0, 100));
             player.tag = "Player";
