@@ -1,3 +1,5 @@
+// Plain stand-in for the game's own audio system, which is not in the tree: the hub scripts only
+// hand GameplaySFXHelper a clip to play once.
 using UnityEngine;
 
 namespace ELLEDEX.Audio

@@ -1,3 +1,6 @@
+// Plain stand-ins for an entity's sub-components; the game's own ability system is not in the tree.
+// The hub scripts only get the entity from the collision handler on its collider and interrupt a
+// boss's ability.
 using UnityEngine;
 
 namespace ELLEDEX.Entities.SubComponents
