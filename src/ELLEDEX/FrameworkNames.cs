@@ -1,5 +1,6 @@
-// Some hub scripts still import the studio framework's MM.* namespaces for types the game now
-// holds under ELLEDEX.*; one type serves both names.
+// The hub scripts name these game types, declared under ELLEDEX.*, in files that import either
+// ELLEDEX.* or the studio framework's MM.* namespaces. The global aliases lead each name to its one
+// type in both; the empty MM.* namespaces below only let those imports resolve.
 global using Dialogue_SO = ELLEDEX.DialogueSystem.Dialogue_SO;
 global using DialogueHandler = ELLEDEX.DialogueSystem.DialogueHandler;
 global using Entity = ELLEDEX.Entities.Entity;
