@@ -215,9 +215,14 @@ public sealed partial class HubStandIn
         id = n.Id, slug = n.Slug, category = n.Category, gameSlugs = n.Games, tags = n.Tags, cover = "/api/news/media/" + n.Id,
         publishedAt = new DateTimeOffset(2026, 1, 10 + int.Parse(n.Id[1..]), 18, 30, 0, TimeSpan.Zero).ToString("O"),
         translations = Languages.ToDictionary(l => l, l => body
-            ? (object)new { title = $"{n.Title} [{l}]", summary = $"{n.Title}: summary [{l}]", body = new[] { new { type = "paragraph", text = $"{n.Title}: full text [{l}]" } } }
+            ? (object)new { title = $"{n.Title} [{l}]", summary = $"{n.Title}: summary [{l}]", body = Body(n.Slug, $"{n.Title}: full text [{l}]") }
             : new { title = $"{n.Title} [{l}]", summary = $"{n.Title}: summary [{l}]" }),
     };
+
+    // The patch notes link to the maintenance article, so a link in a body has a site address to follow.
+    private static object[] Body(string slug, string text) => slug == "ninjawars-patch-5-2"
+        ? [new { type = "paragraph", text }, new { type = "link", text = "Maintenance window", url = Portal + "/news/maintenance-window" }]
+        : [new { type = "paragraph", text }];
 
     private const int StepPoints = 20, MaxSteps = 5;
 

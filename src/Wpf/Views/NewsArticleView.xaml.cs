@@ -1,7 +1,8 @@
 /*
  * One news article read inside the hub: cover, tag and date, title and the body, with the other
  * news beside it. The body is the site's raw JSON: a string is shown as paragraphs, an array as one
- * paragraph per string or per block's "text". The site address goes back to the window.
+ * paragraph per string or per block's "text", and a block with a "url" as a link. Links and the site
+ * address go back to the window.
  */
 using System.Text.Json;
 using System.Windows;
@@ -18,7 +19,7 @@ public partial class NewsArticleView : UserControl
     private string _locale = "ru";
 
     internal event Action? BackRequested;
-    /// <summary>The window listens for links; the body, paragraphs only, raises none.</summary>
+    /// <summary>A link in the body was clicked; the window decides where its address opens.</summary>
     internal event Action<string>? LinkRequested;
     /// <summary>The article's address on the site.</summary>
     internal event Action<string>? OpenInBrowserRequested;
@@ -101,7 +102,10 @@ public partial class NewsArticleView : UserControl
             {
                 var text = block.ValueKind == JsonValueKind.String ? block.GetString()
                     : block.ValueKind == JsonValueKind.Object && block.TryGetProperty("text", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() : null;
-                if (!string.IsNullOrWhiteSpace(text)) BodyPanel.Children.Add(Paragraph(text));
+                if (block.ValueKind == JsonValueKind.Object && block.TryGetProperty("url", out var u)
+                    && u.ValueKind == JsonValueKind.String && u.GetString() is { Length: > 0 } url)
+                    BodyPanel.Children.Add(Link(string.IsNullOrWhiteSpace(text) ? url : text, url));
+                else if (!string.IsNullOrWhiteSpace(text)) BodyPanel.Children.Add(Paragraph(text));
             }
     }
 
@@ -111,6 +115,15 @@ public partial class NewsArticleView : UserControl
         paragraph.LineHeight = 25;
         paragraph.Margin = new Thickness(0, 0, 0, 14);
         return paragraph;
+    }
+
+    private TextBlock Link(string caption, string url)
+    {
+        var link = Paragraph(caption, DesktopUi.Lime);
+        link.TextDecorations = TextDecorations.Underline;
+        link.Cursor = System.Windows.Input.Cursors.Hand;
+        link.MouseLeftButtonUp += (_, _) => LinkRequested?.Invoke(url);
+        return link;
     }
 
     private void BrowserButton_Click(object sender, RoutedEventArgs e) => OpenInBrowserRequested?.Invoke(_head.Url);
