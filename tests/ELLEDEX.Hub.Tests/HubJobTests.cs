@@ -151,11 +151,18 @@ public sealed class HubJobTests : IDisposable
         Entity boss = Assert.Single(world.Spawned);
         Assert.Equal(EntityDataEnums.Tier.Champion, boss.DataSheetInstance.eTier);
 
+        int fightEnds = 0;
+        Action<bool> countEnds = active => fightEnds += active ? 0 : 1;
+        ArenaManager.s_arenaCombatActiveEvent += countEnds;
         boss.DefeatEntity(Fall);
         Assert.True(CombatActive);
+        // A player who falls during the end delay does not finish the fight a second time.
+        world.Players[0].DefeatEntity(Fall);
         EngineLoop.Run(3.1f);
+        ArenaManager.s_arenaCombatActiveEvent -= countEnds;
 
         Assert.False(CombatActive);
+        Assert.Equal(1, fightEnds);
         Assert.False(ProgressionSaveData.bUnlockProgressionMilestone(world.ArenaMilestone), "the fight unlocked its milestone");
     }
 

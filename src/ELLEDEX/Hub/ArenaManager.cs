@@ -119,6 +119,7 @@ namespace ELLEDEX.Hub
 		private List<Entity> m_liRuntimeEntities = new List<Entity>();
 		private Entity[] m_arDuelists = new Entity[2];
 		private Scene m_coreScene = default;
+		private Coroutine m_finishBossEncounterRoutine = null;
 
 		private void Awake()
 		{
@@ -142,9 +143,8 @@ namespace ELLEDEX.Hub
 
 		private IEnumerator coroWaitForInteractableInit()
 		{
-			// The loop ends as soon as either interactable reports initialized, not only when both
-			// do.
-			while (!m_duelInteractableA.bInitialized && !m_duelInteractableB.bInitialized)
+			// The loop ends only when both interactables report initialized.
+			while (!m_duelInteractableA.bInitialized || !m_duelInteractableB.bInitialized)
 			{
 				yield return null;
 			}
@@ -322,6 +322,9 @@ namespace ELLEDEX.Hub
 		#region Boss
 		private void OnSetArenaBossEvent(GameObject _goInteractable, EntityDataSheet _bossDataSheet, bool _bRemove)
 		{
+			if (bCombatActive)
+				return;
+
 			if (_bRemove)
 			{
 				UnregisterBossEntity(_goInteractable);
@@ -552,11 +555,10 @@ namespace ELLEDEX.Hub
 			}
 
 			bool bAllPlayerDefeated = bCheckIfAllPlayerDefeated();
-			// If several defeats happen during the end delay, each one that meets this condition
-			// starts another finishing coroutine.
-			if (bIsBossDefeated || bAllPlayerDefeated)
+			// Only one finishing coroutine runs, even if several defeats happen during the end delay.
+			if ((bIsBossDefeated || bAllPlayerDefeated) && m_finishBossEncounterRoutine == null)
 			{
-				StartCoroutine(coroFinishBossEncounterAfterDelay(m_fBossEncounterEndDelay));
+				m_finishBossEncounterRoutine = StartCoroutine(coroFinishBossEncounterAfterDelay(m_fBossEncounterEndDelay));
 			}
 		}
 
@@ -593,6 +595,7 @@ namespace ELLEDEX.Hub
 
 		private void FinishBossEncounter()
 		{
+			m_finishBossEncounterRoutine = null;
 			ProgressionSaveData.bUnlockProgressionMilestone(m_faction4FeatureUsed);
 			UnityEventManager<EntityEvent>.Instance.RemoveListener<EntitySpawnedEvent>(OnEntitySpawned);
 			UnityEventManager<EntityEvent>.Instance.RemoveListener<EntityDestroyedEvent>(OnEntityDestroyedDuringBossFight);
@@ -719,7 +722,8 @@ namespace ELLEDEX.Hub
 			// FinishDuel expects both duelist slots to be filled.
 			if (bHasBossSpawnData)
 			{
-				StartCoroutine(coroFinishBossEncounterAfterDelay(m_fBossEncounterEndDelay));
+				if (m_finishBossEncounterRoutine == null)
+					m_finishBossEncounterRoutine = StartCoroutine(coroFinishBossEncounterAfterDelay(m_fBossEncounterEndDelay));
 			}
 			else
 			{
