@@ -89,6 +89,7 @@ namespace ELLEDEX.Hub
         private void OnDestroy()
         {
             GameStateManager.OnBeforeBackToMenu -= SaveHubTime;
+            UnitySceneManager.OnSceneOperationsFinished -= OnSceneOperationsFinishedDuringHubInit;
             // Clears all subscribers, so listeners must subscribe again for the next hub load.
             OnHubManagerInitialized = null;
             Instance = null;
@@ -117,12 +118,13 @@ namespace ELLEDEX.Hub
             {
                 UnitySceneManager.LoadScene(m_noStoryStartScene);
             }
-            // Subscribed after the start scene request; this handler never unsubscribes itself.
+            // Subscribed after the start scene request; the handler unsubscribes itself when it runs.
             UnitySceneManager.OnSceneOperationsFinished += OnSceneOperationsFinishedDuringHubInit;
         }
 
         private void OnSceneOperationsFinishedDuringHubInit()
         {
+            UnitySceneManager.OnSceneOperationsFinished -= OnSceneOperationsFinishedDuringHubInit;
             // ActiveHubArea must have been set by the start scene's HubArea.Awake before this
             // runs.
             MonoBehaviourSingleton<EntityPossessionManager>.Instance.TeleportPlayersNoTransition(new WorldTeleportationData((ActiveHubArea.DefaultSpawnData)));
@@ -214,10 +216,10 @@ namespace ELLEDEX.Hub
             Action startNewRoomSetup = () => OnLoadingScreenFadedIn(_nextHubAreaDataSO);
             if (_onLoadingSceenFadeIn != null) startNewRoomSetup += _onLoadingSceenFadeIn;
 
-            // Added validators are multicast; only the last delegate's result counts when it is
-            // invoked.
+            // A caller validator is combined with the area change check, so both must pass when
+            // it is invoked.
             EntityPossessionManager.ValidatePlayerTeleportReadyDelegate hubAreaChangeValidation = () => !s_bHubAreaChangeInProgress;
-            if (_teleportValidator != null) hubAreaChangeValidation += _teleportValidator;
+            if (_teleportValidator != null) hubAreaChangeValidation = () => !s_bHubAreaChangeInProgress && _teleportValidator();
 
             MonoBehaviourSingleton<EntityPossessionManager>.Instance.TeleportPlayers(new WorldTeleportationData(), TransitionType.Wipe, true,
                 startNewRoomSetup,
