@@ -54,9 +54,12 @@ public sealed class HubJobTests : IDisposable
     [Fact]
     public void Portal_takes_both_players_to_the_neighbouring_area()
     {
+        // A player who has walked back out of the portal no longer counts as in it.
         world.Walk(0, HubWorld.NorthPortal);
-        Assert.False(EntityPossessionManager.bPlayerTeleportationActive);
+        world.Walk(0, HubWorld.SchoolyardSpawn);
         world.Walk(1, HubWorld.NorthPortal);
+        Assert.False(EntityPossessionManager.bPlayerTeleportationActive);
+        world.Walk(0, HubWorld.NorthPortal);
         world.FinishTeleport();
 
         Assert.Equal(HubRoomType.Atrium, ActiveArea);

@@ -35,6 +35,17 @@ namespace ELLEDEX.Hub
         #endregion
 
         #region Unity Methods
+        private void OnTriggerExit(Collider other)
+        {
+            if (other.TryGetComponent(out EntityCollisionHandler entity))
+            {
+                if (entity.Entity == m_player1)
+                    m_player1 = null;
+                if (entity.Entity == m_player2)
+                    m_player2 = null;
+            }
+        }
+
         private void OnTriggerEnter(Collider other)
         {
             // Ignores contacts while any teleport runs, so a portal cannot fire again during a
@@ -54,8 +65,8 @@ namespace ELLEDEX.Hub
                     m_player2 = entity.Entity;
                 }
 
-                // In coop both players must have entered; the stored players are never cleared, so
-                // once both have touched the portal, any later entry fires again.
+                // In coop both players must have entered; the stored players are cleared on exit, so
+                // both must be inside the portal at the same time.
                 if (m_player1 != null)
                 {
                     if (!GameStateManager.bPlayingCoop || m_player2 != null)
