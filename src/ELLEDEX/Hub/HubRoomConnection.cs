@@ -73,12 +73,12 @@ namespace ELLEDEX.Hub
             // Lerp between targetpoints to get final point
             // Repeat between 0 and 1 depending on the iVertexCount
             List<Vector3> points = new List<Vector3>();
-            // Float stepping can miss 1.0 exactly. For example, with m_iVertexCount 4 the loop
-            // gives 0, .25, .5, .75, 1 (five points), but with 10 the accumulated error may leave
-            // out the final endpoint. A count of 0 makes the step infinity, giving a single point
-            // at 0.
-            for (float ratio = 0.0f; ratio <= 1; ratio += 1.0f / m_iVertexCount)
+            // The ratio is derived from an integer step, so the final endpoint at 1 is always
+            // included. For example, with m_iVertexCount 4 the loop gives 0, .25, .5, .75, 1
+            // (five points). A count of 0 gives a single point at 0.
+            for (int i = 0; i <= m_iVertexCount; i++)
             {
+                float ratio = m_iVertexCount > 0 ? (float)i / m_iVertexCount : 0.0f;
                 Vector3 tangentLineVertex1 = Vector3.Lerp(m_tLineRendererStart.position, m_tLineRendererBezierCurveAdjustment.position, ratio);
                 Vector3 tangentLineVertex2 = Vector3.Lerp(m_tLineRendererBezierCurveAdjustment.position, m_tLineRendererTarget.position, ratio);
                 // Lerping between the two tangent points gives the standard quadratic Bezier point
