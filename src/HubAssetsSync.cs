@@ -2,8 +2,8 @@
  * Keeps a fixed list of hub images in a local cache folder and refreshes them from BaseUrl.
  * EnsureUpToDateAsync compares the stored version.txt with the configured version. On a mismatch
  * it downloads every known file, otherwise only the missing ones, and it records the new version
- * after any success. ResolveCachedPath maps the same relative paths onto the cache folder for
- * readers.
+ * once every download succeeds. ResolveCachedPath maps the same relative paths onto the cache
+ * folder for readers.
  */
 using System.IO;
 using System.Net.Http;
@@ -49,7 +49,7 @@ internal static class HubAssetsSync
         Path.Combine(CacheDir, relativePath);
 
     /// <summary>
-    /// Докачивает файлы; записывает локальный version.txt, если скачался хотя бы один файл.
+    /// Докачивает файлы; записывает локальный version.txt, если скачались все файлы.
     /// Возвращает true, если что-то было скачано.
     /// </summary>
     public static async Task<bool> EnsureUpToDateAsync(HubAssetsInfo? assets, IProgress<(int done, int total)>? progress = null)
@@ -80,6 +80,7 @@ internal static class HubAssetsSync
         using var http = HubHttp.Create(TimeSpan.FromSeconds(20));
 
         var anySucceeded = false;
+        var allSucceeded = true;
         var done = 0;
         foreach (var relativePath in toDownload)
         {
@@ -102,6 +103,7 @@ internal static class HubAssetsSync
             }
             catch
             {
+                allSucceeded = false;
                 continue;
             }
             finally
@@ -113,10 +115,10 @@ internal static class HubAssetsSync
             }
         }
 
-        // The version is recorded after any single success: if version 2 arrives and 15 of 16
-        // files download, version.txt becomes 2 and the next run only fetches the one still
-        // missing.
-        if (anySucceeded)
+        // The version is recorded only when every download succeeds: if version 2 arrives and 15
+        // of 16 files download, version.txt keeps the old value and the next run fetches the full
+        // list again.
+        if (anySucceeded && allSucceeded)
         {
             await File.WriteAllTextAsync(VersionFilePath, assets.Version);
         }

@@ -112,6 +112,13 @@ public class ContentTests
         File.Delete(logo);
         Assert.True(await HubAssetsSync.EnsureUpToDateAsync(hub.Info.HubAssets));
         Assert.True(File.Exists(logo));
+
+        // A new version that could not write one file is not recorded, so the next run fetches every file again.
+        var next = new HubAssetsInfo { Version = hub.Info.HubAssets.Version + ".1", BaseUrl = hub.Info.HubAssets.BaseUrl };
+        Directory.CreateDirectory(logo + ".tmp");
+        Assert.True(await HubAssetsSync.EnsureUpToDateAsync(next));
+        Directory.Delete(logo + ".tmp");
+        Assert.True(await HubAssetsSync.EnsureUpToDateAsync(next));
     }
 
     [Fact]
