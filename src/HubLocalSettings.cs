@@ -2,8 +2,8 @@
  * Keeps the launcher's machine-local preferences as one JSON object in a single file. No state is
  * cached: every getter rereads and deserializes the whole file through Load. Every change goes
  * through Update, which loads a fresh copy, applies a delegate to it and rewrites the entire file.
- * A missing or unreadable file reads as a default-valued object, and a failed write is swallowed
- * so the earlier file stays. Clamping and defaulting mostly happen on read (volume, presence,
+ * A missing or unreadable file reads as a default-valued object; a change to a file that can't be
+ * read, or a failed write, is swallowed so the earlier file stays. Clamping and defaulting mostly happen on read (volume, presence,
  * privacy, download cap), so values that are out of range or absent still come back usable.
  */
 using System.IO;
@@ -242,7 +242,7 @@ internal static class HubLocalSettings
 
     // ---- local library (what's installed on this machine) ----
 
-    public static List<string> LoadLibrary() => Load().Library;
+    public static List<string> LoadLibrary() => Load().Library ?? new List<string>();
 
     /// <summary>
     /// Distinct drops duplicate keys and keeps the order of each key's first occurrence.
@@ -360,15 +360,21 @@ internal static class HubLocalSettings
         catch { return new StoredSettings(); }
     }
 
+    private static StoredSettings Parse(string json)
+    {
+        try { return JsonSerializer.Deserialize<StoredSettings>(json) ?? new StoredSettings(); }
+        catch (JsonException) { return new StoredSettings(); }
+    }
+
     private static void Update(Action<StoredSettings> change)
     {
         try
         {
             // Reloading on every change applies the delegate to the latest file contents rather
             // than to an earlier snapshot.
-            var s = Load();
-            change(s);
             var path = SettingsFilePath;
+            var s = File.Exists(path) ? Parse(File.ReadAllText(path)) : new StoredSettings();
+            change(s);
             // The folder may not exist before the first write; creating an existing directory does
             // nothing.
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
