@@ -44,12 +44,15 @@ internal static class HubLog
         {
             // Resolution runs on the first read of Directory, whether that read comes from Write,
             // LogPath or elsewhere.
-            if (!_resolved)
+            lock (Sync)
             {
-                _directory = Resolve();
-                _resolved = true;
+                if (!_resolved)
+                {
+                    _directory = Resolve();
+                    _resolved = true;
+                }
+                return _directory;
             }
-            return _directory;
         }
     }
 
