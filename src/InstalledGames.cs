@@ -419,8 +419,8 @@ internal static class InstalledGames
 		// 4. adopt (directory swap), keep previous for rollback, drop everything else
 		var adopted = VersionDir(dir, manifest.ReleaseId);
 		var state = LoadState(dir);
-		// The same release is already adopted, as in a repair; the state keeps its Current and
-		// Previous.
+		// The same release already has a folder, as in a repair or when it is the Previous
+		// release; it becomes Current if it is not already.
 		if (Directory.Exists(adopted))
 		{
 			// same release re-finished (repair): keep the old tree until the new one is in place
@@ -431,6 +431,7 @@ internal static class InstalledGames
 			Directory.Move(adopted, aside);
 			Directory.Move(partial, adopted);
 			Directory.Delete(aside, true);
+			if (state.Current != manifest.ReleaseId) { state.Previous = state.Current; state.Current = manifest.ReleaseId; state.PendingReady = true; }
 		}
 		else
 		{

@@ -83,6 +83,11 @@ public class GameTests
         Assert.Empty(await InstalledGames.VerifyAsync(key, null, "", default));
         File.WriteAllBytes(installed, cards[..^1]);
         Assert.Equal(["data/cards.bin"], await InstalledGames.VerifyAsync(key, null, "", default));
+
+        // The catalog points back to the earlier release, whose folder is kept: it becomes Current.
+        await InstalledGames.InstallAsync(key, catalog, manifest, null, English, default);
+        state = InstalledGames.LoadState(dir);
+        Assert.Equal((pointer.ReleaseId, next.ReleaseId), (state.Current, state.Previous));
     }
 
     [Fact]
