@@ -673,7 +673,7 @@ public partial class MainWindow : Window
         {
             InstalledGames.Uninstall(key);
             // The update badge goes with the files, since there is no longer an install to update.
-            _gameUpdates.Remove(key);
+            if (_gameUpdates.Remove(key)) UpdateNotifications();
             view.SetStatus(Localize("Игра удалена", "Game uninstalled", "游戏已卸载"));
         }
         catch (Exception e)
@@ -719,6 +719,7 @@ public partial class MainWindow : Window
             // Candidate processes are found by the entrypoint's file name without its extension.
             foreach (var proc in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(current.Entrypoint)))
             {
+                var tracked = false;
                 try
                 {
                     // Reading `MainModule` can throw for processes the user cannot open; the empty
@@ -730,9 +731,14 @@ public partial class MainWindow : Window
                     {
                         HubLog.Write($"playtime: resumed running {p.Key} (pid {proc.Id})");
                         Playtime.TrackProcess(p.Key, proc, Dispatcher);
+                        tracked = true;
                     }
                 }
                 catch { }
+                finally
+                {
+                    if (!tracked) proc.Dispose();
+                }
             }
         }
     }
