@@ -251,6 +251,11 @@ namespace  Hub.Wpf
         /// </summary>
         DateTime _activationCheckAt = DateTime.UtcNow;
 
+        /// <summary>
+        /// Hub update versions whose prompt was already shown during this run.
+        /// </summary>
+        readonly HashSet<string> _shownHubPromptVersions = new();
+
         /// <summary>Pulls fresh clientinfo, repaints version hints and update buttons.
         /// True when it succeeded; callers that need fresh data must check it
         /// (launching from a stale cache could send a game out of date).</summary>
@@ -383,7 +388,8 @@ namespace  Hub.Wpf
             var update = _hubUpdate;
             // Critical updates and forced calls ignore the snooze. PrepareLaunchAsync forces the
             // call, so a postponed critical update still shows before a launch.
-            if (!update.Critical && !force && HubLocalSettings.IsUpdatePromptSnoozed(update.Version))
+            if (!update.Critical && !force && (HubLocalSettings.IsUpdatePromptSnoozed(update.Version)
+                || _shownHubPromptVersions.Contains(update.Version)))
             {
                 return;
             }
@@ -399,6 +405,7 @@ namespace  Hub.Wpf
                     () => Dispatcher.BeginInvoke(ExitHub), update);
                 window.Owner = this;
                 window.ShowDialog();
+                _shownHubPromptVersions.Add(update.Version);
                 if (window.Postponed)
                 {
                     // The snooze is keyed by this version, so a newer version is not covered by
