@@ -1208,7 +1208,7 @@ public partial class MainWindow : Window
         }
 
         UpdateSocialToolTips();
-        ApplyNavRailImages(_currentPageKey);
+        ApplyNavRailImages(SectionFilter);
         ShowPortalBalance(); // легенда кошельков следует выбранному языку
         _ = RefreshNewsAsync();
     }
