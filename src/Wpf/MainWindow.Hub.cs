@@ -161,6 +161,7 @@ public partial class MainWindow
     {
         _section = HubSection.Home;
         _currentPageKey = AllGamesKey;
+        UpdateSectionTabs();
         BackgroundImage.Source = ResourceImages.TryLoad(HubBackgroundPath);
         // The view is created once and reused; locale and projects are set only when it is
         // created.
