@@ -601,9 +601,13 @@ internal sealed class CurrencyDrawer
         // The range error is written into _error during the render and stays there until the next
         // input, "All" click or operation clears it.
         if (_target is { } tt && amount > 0 && (tt.Min > 0 && amount < tt.Min || tt.Max > 0 && amount > tt.Max))
-            _error = _t.L($"Можно перевести от {CurrencyText.N(tt.Min)} до {CurrencyText.N(tt.Max)}.",
-                $"You can transfer from {CurrencyText.N(tt.Min)} to {CurrencyText.N(tt.Max)}.",
-                $"可转入 {CurrencyText.N(tt.Min)} 至 {CurrencyText.N(tt.Max)}。");
+            _error = tt.Max > 0
+                ? _t.L($"Можно перевести от {CurrencyText.N(tt.Min)} до {CurrencyText.N(tt.Max)}.",
+                    $"You can transfer from {CurrencyText.N(tt.Min)} to {CurrencyText.N(tt.Max)}.",
+                    $"可转入 {CurrencyText.N(tt.Min)} 至 {CurrencyText.N(tt.Max)}。")
+                : _t.L($"Можно перевести от {CurrencyText.N(tt.Min)}.",
+                    $"You can transfer from {CurrencyText.N(tt.Min)}.",
+                    $"可转入至少 {CurrencyText.N(tt.Min)}。");
         AddError(bottom);
     }
 
@@ -828,7 +832,7 @@ internal sealed class CurrencyDrawer
         // A null status stands for a failed request. The stored status stays unchanged then, and
         // the timer keeps polling.
         var status = await _state.CheckTopUpOrderAsync(_orderId);
-        _busy = false;
+        if (manual) _busy = false;
         if (status is null)
         {
             // только ручная проверка говорит о неурочной ошибке: опрос шторки
