@@ -368,8 +368,8 @@ public partial class EventPageView
 
 		try
 		{
-			// Any download or decoding exception ends the method in the catch below and leaves
-			// BannerImage unchanged.
+			// Any download or decoding exception ends the method in the catch below, which clears
+			// BannerImage if this page still shows the event with that banner.
 			var bytes = await _http.GetByteArrayAsync(url);
 			using var stream = new MemoryStream(bytes);
 			var image = new BitmapImage();
@@ -390,6 +390,8 @@ public partial class EventPageView
 		}
 		catch
 		{
+			if (_summary?.Banner == url)
+				BannerImage.Source = null;
 		}
 	}
 
