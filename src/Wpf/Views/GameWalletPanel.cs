@@ -71,9 +71,9 @@ namespace Hub.Wpf.Views
         public event Action? SiteRequested;
 
         /// <summary>
-        /// Subscribes Render to the state's Changed event, so any balance or permission update
-        /// rebuilds the panel. The named brushes and styles must exist in application resources, or
-        /// FindResource throws.
+        /// Subscribes Render to the state's Changed event while the panel is loaded, so any balance
+        /// or permission update rebuilds the panel. The named brushes and styles must exist in
+        /// application resources, or FindResource throws.
         /// </summary>
         public GameWalletPanel(string projectKey, HubCurrencyState state, Func<string> account)
         {
@@ -92,7 +92,8 @@ namespace Hub.Wpf.Views
                 Content = _body,
                 Padding = new Thickness(16, 14, 16, 14)
             };
-            _state.Changed += Render;
+            Loaded += (_, _) => { _state.Changed -= Render; _state.Changed += Render; Render(); };
+            Unloaded += (_, _) => _state.Changed -= Render;
             Render();
         }
 
