@@ -113,7 +113,13 @@ public partial class GameWebViewWindow : WpfWindow
             var legacy = exePath + ".WebView2";
             if (!Directory.Exists(legacy)) return;
 
+            _profileCopyIncomplete = false;
             CopyProfile(legacy, folder);
+            if (_profileCopyIncomplete)
+            {
+                HubLog.Write("webview: профиль перенесён не полностью, старый оставлен: " + legacy);
+                return;
+            }
             HubLog.Write("webview: профиль перенесён из " + legacy);
             // Deleted only after the copy step. If deletion fails the old folder stays, but the
             // check above prevents another migration.
@@ -129,7 +135,7 @@ public partial class GameWebViewWindow : WpfWindow
         // Each file is copied on its own, so a locked or unreadable file is skipped without
         // stopping the rest.
         foreach (var file in Directory.EnumerateFiles(from))
-            try { File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true); } catch { }
+            try { File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true); } catch { _profileCopyIncomplete = true; }
 
         foreach (var dir in Directory.EnumerateDirectories(from))
         {
@@ -140,6 +146,9 @@ public partial class GameWebViewWindow : WpfWindow
                 CopyProfile(dir, Path.Combine(to, name));
         }
     }
+
+    // set when a file could not be copied, so the legacy profile is kept
+    static bool _profileCopyIncomplete;
 
     // bulky and machine-local: rebuilt on demand, not worth the copy or disk
     static readonly HashSet<string> SkippedProfileDirs = new(StringComparer.OrdinalIgnoreCase)
@@ -246,9 +255,9 @@ public partial class GameWebViewWindow : WpfWindow
                 var manager = core.CookieManager;
                 foreach (var cookie in _cookies)
                 {
-                    // Removes any stored cookie with the same name and domain first, so the
-                    // supplied value replaces a stale one.
-                    manager.DeleteCookies(cookie.Name, cookie.Domain);
+                    // Removes any stored cookie with the same name and domain first, whatever its
+                    // path, so the supplied value replaces a stale one.
+                    manager.DeleteCookiesWithDomainAndPath(cookie.Name, cookie.Domain, null);
                     var inCookie = manager.CreateCookie(cookie.Name, cookie.Value, cookie.Domain, cookie.Path);
                     inCookie.IsHttpOnly = cookie.HttpOnly;
                     inCookie.IsSecure = cookie.Secure;
