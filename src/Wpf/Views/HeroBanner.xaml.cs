@@ -48,6 +48,8 @@ public partial class HeroBanner : UserControl
     /// <summary>Raised when the Play button is clicked.</summary>
     public event Action? PlayClicked;
 
+    RoutedEventHandler? _secondaryHandler; // current secondary-button handler, replaced on each SetSecondary
+
     /// <summary>Creates an empty banner; callers must set artwork and copy.</summary>
     public HeroBanner()
     {
@@ -261,7 +263,9 @@ public partial class HeroBanner : UserControl
     {
         SecondaryButton.Content = text;
         SecondaryButton.Visibility = Visibility.Visible;
-        SecondaryButton.Click += (_, _) => action();
+        if (_secondaryHandler is not null) SecondaryButton.Click -= _secondaryHandler;
+        _secondaryHandler = (_, _) => action();
+        SecondaryButton.Click += _secondaryHandler;
     }
 
     /// <summary>Loads a remote image into the hero's backdrop, or keeps the current
