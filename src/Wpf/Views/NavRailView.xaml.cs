@@ -140,6 +140,9 @@ public partial class NavRailView : UserControl
                 Tag = name,
                 Margin = new Thickness(0, 0, 0, 6),
                 IsChecked = key == selectedKey,
+                Visibility = string.IsNullOrWhiteSpace(SearchBox.Text)
+                             || (name ?? "").Contains(SearchBox.Text, StringComparison.OrdinalIgnoreCase)
+                    ? Visibility.Visible : Visibility.Collapsed,
                 ToolTip = name
             };
             ToolTipService.SetPlacement(button, PlacementMode.Right);
