@@ -581,6 +581,8 @@ public partial class NewsTabStrip : System.Windows.Controls.UserControl
 
         if (!animate)
         {
+            UnderlineTransform.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, null);
+            Underline.BeginAnimation(WidthProperty, null);
             UnderlineTransform.X = targetX;
             Underline.Width = segmentWidth;
             return;
