@@ -91,7 +91,9 @@ public partial class NewsTabStrip : UserControl
         if (!animate)
         {
             // Setting the values directly has no effect while an earlier animation on the same
-            // property still holds it.
+            // property still holds it, so any such animation is removed first.
+            UnderlineTransform.BeginAnimation(TranslateTransform.XProperty, null);
+            Underline.BeginAnimation(WidthProperty, null);
             UnderlineTransform.X = targetX;
             Underline.Width = slot;
             return;
