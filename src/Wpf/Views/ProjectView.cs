@@ -997,14 +997,13 @@ public partial class ProjectView : UserControl
     }
 
     /// <summary>
-    /// Only the events tab is re-rendered here; the overview's event rows pick up the new list on
-    /// its next RenderBody.
+    /// The events and overview tabs are re-rendered here, since both show the event list.
     /// </summary>
     internal void SetEvents(IEnumerable<NewsItem> events)
     {
         _events.Clear();
         _events.AddRange(events);
-        if (_tab == "events") RenderBody();
+        if (_tab == "events" || _tab == "overview") RenderBody();
     }
     private void UpdateTabVisibility(string code)
     {
