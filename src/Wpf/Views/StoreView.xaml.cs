@@ -294,7 +294,7 @@ public partial class StoreView : UserControl
         CategoryPanel.Parent.SetValue(VisibilityProperty, categories.Count > 0 ? Visibility.Visible : Visibility.Collapsed);
         foreach (var category in categories)
         {
-            var count = AllProducts().Where(_filter).Count(i => i.Categories.Contains(category));
+            var count = AllProducts().Where(_filter).Where(i => i.Categories.Contains(category)).Select(i => i.Id).Distinct().Count();
             var label = new TextBlock();
             label.Inlines.Add(new Run(CategoryName(category)));
             label.Inlines.Add(new Run("  " + count) { FontSize = 11, FontWeight = FontWeights.SemiBold });
