@@ -22,10 +22,10 @@ public partial class LoadingWindow : Window
     }
 
     /// <summary>Start in tray mode: load everything, then hide instead of showing.</summary>
-    public void StartHidden()
+    public async void StartHidden()
     {
         _hidden = true;
-        RunLoadAsync();
+        await RunLoadAsync();
     }
 
     private async Task RunLoadAsync()
