@@ -287,7 +287,7 @@ public partial class MainWindow
         UpdateAccountButton();
         UpdateAccountPopupTexts();
         UpdateSocialToolTips();
-        ApplyNavRailImages(_currentPageKey);
+        ApplyNavRailImages(SectionFilter);
         foreach (var info in ProjectDisplayInfos)
         {
             UpdateHomeGameStatus(info);
