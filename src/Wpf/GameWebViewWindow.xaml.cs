@@ -31,7 +31,7 @@ namespace Hub.Wpf
                     foreach (var cookie in _cookies)
                     {
                         // AddOrUpdateCookie не трёт дубликат с тем же именем, но другим Path — на сервере 2 × Set-Cookie, и сессия не сматчится.
-                        manager.DeleteCookies(cookie.Name, cookie.Domain);
+                        manager.DeleteCookiesWithDomainAndPath(cookie.Name, cookie.Domain, null);
                         // The cookie is recreated here; only HttpOnly and Secure are copied, and
                         // the expiry is not.
                         var webCookie = manager.CreateCookie(cookie.Name, cookie.Value, cookie.Domain, cookie.Path);
