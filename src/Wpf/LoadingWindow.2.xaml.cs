@@ -20,10 +20,10 @@ namespace Hub.Wpf
             Loaded += async (_, _) => await RunLoadAsync();
         }
 
-        public void StartHidden()
+        public async void StartHidden()
         {
             _hidden = true;
-            _ = RunLoadAsync();
+            await RunLoadAsync();
         }
 
         private async System.Threading.Tasks.Task RunLoadAsync()
