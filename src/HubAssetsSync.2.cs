@@ -55,8 +55,8 @@ internal static class HubAssetsSync
     /// <summary>
     /// Скачивает ресурсы: при смене версии на сервере — все, иначе только те, которых
     /// нет на диске. Сбой загрузки одного файла не мешает остальным. Версия
-    /// записывается, только если записан хотя бы один файл; это же значение и
-    /// возвращается.
+    /// записывается, только если скачались все файлы; возвращается, записан ли
+    /// хотя бы один файл.
     /// </summary>
     public static async Task<bool> EnsureUpToDateAsync(HubAssetsInfo assets, IProgress<(int Done, int Total)>? progress = null)
     {
@@ -87,6 +87,7 @@ internal static class HubAssetsSync
         string baseUrl = assets.BaseUrl.TrimEnd('/');
         using HttpClient http = new();
         bool anySucceeded = false;
+        bool allSucceeded = true;
         int done = 0;
         foreach (string relativePath in toDownload)
         {
@@ -106,6 +107,7 @@ internal static class HubAssetsSync
             catch
             {
                 // Недостающий файл повторно качается при следующем запуске.
+                allSucceeded = false;
             }
             finally
             {
@@ -115,10 +117,10 @@ internal static class HubAssetsSync
             }
         }
 
-        if (anySucceeded)
+        if (anySucceeded && allSucceeded)
         {
-            // The version is saved even after a partial success. While the version stays
-            // unchanged, later runs fetch only the files still missing.
+            // The version is saved only when every download succeeds, so after a partial
+            // success the next run fetches the full list again.
             await File.WriteAllTextAsync(VersionFilePath, assets.Version);
         }
 
