@@ -23,7 +23,7 @@ namespace Hub;
 /// </summary>
 internal sealed record WalletOrderResult(string? OrderId, string? RedirectUrl, string Status);
 
-// The records the windows read (WalletPackage.Bonus, WalletState.Games) stand in WalletClient.cs.
+// The records the windows read (WalletPackage.Bonus, WalletState.Games) stand in WalletRecords.cs.
 #if WALLET_RECORDS_V2
 /// <summary>
 /// Plånbokens tillstånd som hubben visar: spelarens kupongsaldo, om överföring
