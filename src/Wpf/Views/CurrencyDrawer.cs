@@ -16,8 +16,8 @@ using System.Windows.Controls;
 namespace Hub.Wpf.Views;
 
 /// <summary>
-/// Боковая шторка для покупки игровой валюты без выхода из контекста игры
-/// (U-9/U-11 в hub/currency.html). Внутренности — процедурные контролы.
+/// Боковая шторка для покупки игровой валюты без выхода из контекста игры.
+/// Внутренности — процедурные контролы.
 /// </summary>
 internal sealed class CurrencyDrawer
 {
@@ -93,7 +93,7 @@ internal sealed class CurrencyDrawer
     /// </summary>
     private string _xfer = "";
 
-    // Пополнение хаб-валюты за реальные деньги — hub/currency.html U-10
+    // Пополнение хаб-валюты за реальные деньги
     private int _pack;
     private string? _orderId;
     private string? _payUrl;
@@ -170,7 +170,7 @@ internal sealed class CurrencyDrawer
             },
             Child = _layout,
         };
-        // Enter закрывает шторку (U-14) — поле формы по Enter не перехватывает
+        // Enter закрывает шторку — поле формы по Enter не перехватывает
         _drawer.PreviewKeyDown += (_, e) =>
         {
             if (e.Key == System.Windows.Input.Key.Enter)
@@ -220,7 +220,7 @@ internal sealed class CurrencyDrawer
     }
 
     /// <summary>
-    /// Перевод портального золота в игру — hub/currency.html U-8.
+    /// Перевод портального золота в игру.
     /// По умолчанию переводится весь баланс портала.
     /// </summary>
     public void OpenTransfer()
@@ -249,7 +249,7 @@ internal sealed class CurrencyDrawer
         if (IsOpen && _mode == Mode.Transfer) Render();
     }
 
-    /// <summary>Пополнение H-coin пока недоступно — заглушка (U-10).</summary>
+    /// <summary>Пополнение H-coin пока недоступно — заглушка.</summary>
     public void OpenTopUpSoon()
     {
         _topUpSoon = true;
@@ -278,7 +278,7 @@ internal sealed class CurrencyDrawer
         _busy = false;
         Render();
         _shade.Visibility = _drawer.Visibility = _host.Visibility = Visibility.Visible;
-        // фокус в шторку — иначе Enter проваливается в страницу за ней (PRO-9);
+        // фокус в шторку — иначе Enter проваливается в страницу за ней;
         // через Dispatcher: фокусу нужна смонтированная визуалка
         _drawer.Dispatcher.BeginInvoke(() => _drawer.Focus(),
             System.Windows.Threading.DispatcherPriority.Input);
@@ -287,7 +287,7 @@ internal sealed class CurrencyDrawer
     public void Close()
     {
         // Without this guard the panel could disappear while an operation is still running.
-        if (_busy) return;                                // прерывать сеть нельзя (U-14)
+        if (_busy) return;                                // прерывать сеть нельзя
         // Stopping here ends order polling whenever the panel closes; only PayAsync starts the
         // timer again.
         _orderTimer.Stop();
@@ -339,7 +339,7 @@ internal sealed class CurrencyDrawer
         return (middle, bottom);
     }
 
-    /// <summary>Между карточками форм — 16 px (механика H-1.3).</summary>
+    /// <summary>Между карточками форм — 16 px.</summary>
     private static void Add(Panel panel, UIElement e)
     {
         // Only the top margin is replaced, and only for elements after the first, so the first
@@ -416,7 +416,7 @@ internal sealed class CurrencyDrawer
         Add(middle, GameWalletPanel.MainButton(_t.L("Вернуться", "Back", "返回"), Close));
     }
 
-    // ----- покупка: H-2.1
+    // ----- покупка
 
     private void RenderBuy()
     {
@@ -485,7 +485,7 @@ internal sealed class CurrencyDrawer
         Render();
     }
 
-    // ----- перевод: H-2.3
+    // ----- перевод
 
     private long PortalBalance => _target?.Balance ?? _state.PortalGold ?? 0;
 
@@ -645,7 +645,7 @@ internal sealed class CurrencyDrawer
         Render();
     }
 
-    // ----- пополнение H-coin: hub/currency.html U-10
+    // ----- пополнение H-coin
 
     private static string Price(WalletPackage p) =>
         p.Price.ToString("#,0.##", System.Globalization.CultureInfo.GetCultureInfo("ru-RU"))
