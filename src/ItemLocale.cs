@@ -10,7 +10,7 @@ internal static class ItemLocale
         foreach (var product in store?.Stores.SelectMany(s => s.Items) ?? [])
         {
             Apply(product, locale);
-            foreach (var pickItem in product.Set) Apply(pickItem, locale);
+            foreach (var setItem in product.Set) Apply(setItem, locale);
         }
     }
 
