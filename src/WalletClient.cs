@@ -176,11 +176,11 @@ internal static class WalletClient
             // This replaces the text/plain type that StringContent sets by default with
             // application/json, without a charset parameter.
             content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            using var http_resp = await http.PostAsync(SiteUrl + "/api/wallet/orders", content);
+            using var httpResponse = await http.PostAsync(SiteUrl + "/api/wallet/orders", content);
 
             // 401 is checked before the body is read, so an unauthorized response never depends on
             // its body being valid JSON.
-            if (http_resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            if (httpResponse.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                 return new WalletOrderResult(null, null, "unauthorized");
 
             // Även felsvar kan bära {"status":"..."} i kroppen.
@@ -190,7 +190,7 @@ internal static class WalletClient
                 // An empty or non-JSON body throws JsonException here, which leaves body_fields
                 // null.
                 body_fields = JsonSerializer.Deserialize<OrderResponse>(
-                    await http_resp.Content.ReadAsStringAsync());
+                    await httpResponse.Content.ReadAsStringAsync());
             }
             catch (JsonException)
             {
@@ -199,7 +199,7 @@ internal static class WalletClient
 
             // Success needs both 201 Created and an absolute https redirect. A 200, or a 201 whose
             // redirectUrl is missing, relative or http, falls through to the status fallback.
-            if (http_resp.StatusCode == System.Net.HttpStatusCode.Created)
+            if (httpResponse.StatusCode == System.Net.HttpStatusCode.Created)
             {
                 var url = body_fields?.RedirectUrl;
                 if (url is { Length: > 0 } && Uri.TryCreate(url, UriKind.Absolute, out var uri)
