@@ -184,12 +184,12 @@ internal static class WalletClient
                 return new WalletOrderResult(null, null, "unauthorized");
 
             // Även felsvar kan bära {"status":"..."} i kroppen.
-            OrderResponse? body_fields = null;
+            OrderResponse? bodyFields = null;
             try
             {
-                // An empty or non-JSON body throws JsonException here, which leaves body_fields
+                // An empty or non-JSON body throws JsonException here, which leaves bodyFields
                 // null.
-                body_fields = JsonSerializer.Deserialize<OrderResponse>(
+                bodyFields = JsonSerializer.Deserialize<OrderResponse>(
                     await httpResponse.Content.ReadAsStringAsync());
             }
             catch (JsonException)
@@ -201,15 +201,15 @@ internal static class WalletClient
             // redirectUrl is missing, relative or http, falls through to the status fallback.
             if (httpResponse.StatusCode == System.Net.HttpStatusCode.Created)
             {
-                var url = body_fields?.RedirectUrl;
+                var url = bodyFields?.RedirectUrl;
                 if (url is { Length: > 0 } && Uri.TryCreate(url, UriKind.Absolute, out var uri)
                     && uri.Scheme == Uri.UriSchemeHttps)
-                    return new WalletOrderResult(body_fields!.OrderId, url, "created");
+                    return new WalletOrderResult(bodyFields!.OrderId, url, "created");
             }
 
             // The body's status is used when it is non-empty, otherwise "unavailable": a 400 with
             // {"status":"x"} returns x, while a 500 with an HTML body returns unavailable.
-            return new WalletOrderResult(null, null, body_fields?.Status is { Length: > 0 } s ? s : "unavailable");
+            return new WalletOrderResult(null, null, bodyFields?.Status is { Length: > 0 } s ? s : "unavailable");
         }
         catch
         {
