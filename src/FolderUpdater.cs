@@ -337,17 +337,17 @@ internal static class FolderUpdater
 						var counted = new CountingStream(net, delta => { reported += delta; report(delta); });
 						await using (var gz = new GZipStream(counted, CompressionMode.Decompress))
 						using (var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
-						using (var linked = new CancellationTokenSource(HubHttp.IdleTimeout))
+						using (var idleWindow = new CancellationTokenSource(HubHttp.IdleTimeout))
 						{
 							await using (var output = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
 							{
 								var buffer = new byte[81920];
 								long total = 0;
 								int count;
-								while ((count = await gz.ReadAsync(buffer, linked.Token)) > 0)
+								while ((count = await gz.ReadAsync(buffer, idleWindow.Token)) > 0)
 								{
 									// Every completed read proves progress and gets a fresh idle window.
-									linked.CancelAfter(HubHttp.IdleTimeout);
+									idleWindow.CancelAfter(HubHttp.IdleTimeout);
 									total += count;
 									// Size is checked while inflating: a payload that lies about its size never fills the disk.
 									if (total > file.Size) return Fail(tmp, HubUpdateFailure.HashMismatch, uri);
