@@ -369,7 +369,7 @@ internal static class InstalledGames
 		// 2. assemble files from local copies and cached downloads; every byte of the file
 		// is hashed from the chunks themselves, the manifest entry is the end to end proof
 		var building = text("Сборка файлов", "Assembling files", "正在组装文件");
-		long done2 = 0;
+		long assembledBytes = 0;
 		foreach (var file in manifest.Files)
 		{
 			cancel.ThrowIfCancellationRequested();
@@ -401,8 +401,8 @@ internal static class InstalledGames
 				File.Move(temp, target, overwrite: true);
 			}
 			// Assembly progress is in unpacked bytes, shown as determinate.
-			done2 += file.Size;
-			progress?.Report(new ProjectDownloadProgress(building, done2, unpacked, false));
+			assembledBytes += file.Size;
+			progress?.Report(new ProjectDownloadProgress(building, assembledBytes, unpacked, false));
 		}
 
 		// 3. remove stray files of this version and persist the verified manifest
