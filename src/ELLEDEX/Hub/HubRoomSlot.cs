@@ -192,22 +192,22 @@ namespace ELLEDEX.Hub
         {
             // Picks a layout by content count: 1 item uses layout 0, 2 items use layout 1, 3 or
             // more use layout 2.
-            int contentCount = Roomcontent.iContentCount == 1 ? 0 : Roomcontent.iContentCount == 2 ? 1 : 2;
+            int iLayoutIndex = Roomcontent.iContentCount == 1 ? 0 : Roomcontent.iContentCount == 2 ? 1 : 2;
 
-            for (int i = 0; i < m_liGridToSpriteRenderer[contentCount].Item2.Count; i++)
+            for (int i = 0; i < m_liGridToSpriteRenderer[iLayoutIndex].Item2.Count; i++)
             {
                 // All icons in the chosen layout are cleared first, so icons from a larger earlier
                 // set do not remain.
-                m_liGridToSpriteRenderer[contentCount].Item2[i].sprite = null;
+                m_liGridToSpriteRenderer[iLayoutIndex].Item2[i].sprite = null;
             }
-            m_liGridToSpriteRenderer[contentCount].Item1.SetActive(true);
+            m_liGridToSpriteRenderer[iLayoutIndex].Item1.SetActive(true);
 
             int iSpriteIndex = 0;
 
             // All undiscovered content is shown as one obstacle icon, which takes the first slot.
             if (Roomcontent.m_dictUndiscoveredContent.Count > 0)
             {
-                m_liGridToSpriteRenderer[contentCount].Item2[iSpriteIndex].sprite = m_undiscoveredSprite;
+                m_liGridToSpriteRenderer[iLayoutIndex].Item2[iSpriteIndex].sprite = m_undiscoveredSprite;
                 iSpriteIndex++;
             }
 
@@ -220,7 +220,7 @@ namespace ELLEDEX.Hub
                     return;
                 }
 
-                m_liGridToSpriteRenderer[contentCount].Item2[iSpriteIndex].sprite = GetMapMarkerIcon(keyValue1.Key);
+                m_liGridToSpriteRenderer[iLayoutIndex].Item2[iSpriteIndex].sprite = GetMapMarkerIcon(keyValue1.Key);
                 iSpriteIndex++;
             }
         }
