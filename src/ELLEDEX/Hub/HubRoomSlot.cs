@@ -213,14 +213,14 @@ namespace ELLEDEX.Hub
 
             // Discovered markers are ordered by render priority, and display stops after 4 icons
             // in total, the undiscovered icon included.
-            foreach (var keyValue1 in Roomcontent.m_dictDiscoveredContent.OrderBy(entry => iGetPriority(entry.Key)))
+            foreach (var discoveredContentEntry in Roomcontent.m_dictDiscoveredContent.OrderBy(entry => iGetPriority(entry.Key)))
             {
                 if (iSpriteIndex == 4)
                 {
                     return;
                 }
 
-                m_liGridToSpriteRenderer[iLayoutIndex].Item2[iSpriteIndex].sprite = GetMapMarkerIcon(keyValue1.Key);
+                m_liGridToSpriteRenderer[iLayoutIndex].Item2[iSpriteIndex].sprite = GetMapMarkerIcon(discoveredContentEntry.Key);
                 iSpriteIndex++;
             }
         }
