@@ -145,17 +145,17 @@ namespace ELLEDEX.Hub
             // visited.
             HashSet<HubRoomType> hashVisitedRooms = SaveLoadManager.Instance.LoadProgressionDataWithKey<HashSet<HubRoomType>>(ksIdentifier, new HashSet<HubRoomType>());
 
-            List<Transform> arVisitedRoomTransforms = new List<Transform>();
+            List<Transform> liVisitedRoomTransforms = new List<Transform>();
             foreach (HubRoomType eRoomType in hashVisitedRooms)
             {
                 m_hashVisitedRooms.Add(eRoomType);
 
                 HubRoomSlot hubRoomSlot = GetHubRoomSlot(eRoomType);
                 hubRoomSlot.SetVisited(true);
-                arVisitedRoomTransforms.Add(hubRoomSlot.Room.transform);
+                liVisitedRoomTransforms.Add(hubRoomSlot.Room.transform);
             }
             // Fires once with the transforms of all restored rooms, possibly an empty list.
-            s_visitedRoomsInitializedEvent?.Invoke(arVisitedRoomTransforms);
+            s_visitedRoomsInitializedEvent?.Invoke(liVisitedRoomTransforms);
         }
         #endregion
 
