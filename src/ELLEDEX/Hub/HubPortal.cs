@@ -37,11 +37,11 @@ namespace ELLEDEX.Hub
         #region Unity Methods
         private void OnTriggerExit(Collider other)
         {
-            if (other.TryGetComponent(out EntityCollisionHandler entity))
+            if (other.TryGetComponent(out EntityCollisionHandler entityCollisionHandler))
             {
-                if (entity.Entity == m_player1)
+                if (entityCollisionHandler.Entity == m_player1)
                     m_player1 = null;
-                if (entity.Entity == m_player2)
+                if (entityCollisionHandler.Entity == m_player2)
                     m_player2 = null;
             }
         }
@@ -53,16 +53,16 @@ namespace ELLEDEX.Hub
             if (!other.CompareTag("Player") || EntityPossessionManager.bPlayerTeleportationActive)
                 return;
             
-            if (other.TryGetComponent(out EntityCollisionHandler entity))
+            if (other.TryGetComponent(out EntityCollisionHandler entityCollisionHandler))
             {
                 // Player id 0 is player one; any other id is stored as player two.
-                if (entity.Entity.iPlayerId == 0)
+                if (entityCollisionHandler.Entity.iPlayerId == 0)
                 {
-                    m_player1 = entity.Entity;
+                    m_player1 = entityCollisionHandler.Entity;
                 }
                 else
                 {
-                    m_player2 = entity.Entity;
+                    m_player2 = entityCollisionHandler.Entity;
                 }
 
                 // In coop both players must have entered; the stored players are cleared on exit, so
