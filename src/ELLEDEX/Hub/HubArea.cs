@@ -94,7 +94,7 @@ namespace ELLEDEX.Hub
         /// <summary>
         /// Throws KeyNotFoundException when no portal of this area faces the given entry direction.
         /// </summary>
-        internal WorldRoomSpawnData tGetPortalEntrySpawnData(CardinalDirection _eEntryDirection)
+        internal WorldRoomSpawnData GetPortalEntrySpawnData(CardinalDirection _eEntryDirection)
         {
             return m_dictDirectionalPortalMap[_eEntryDirection].SpawnData;
         }

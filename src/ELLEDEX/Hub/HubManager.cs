@@ -251,7 +251,7 @@ namespace ELLEDEX.Hub
             }
             else
             {
-                spawnData = ActiveHubArea.tGetPortalEntrySpawnData(s_eTeleportEntryDirection);
+                spawnData = ActiveHubArea.GetPortalEntrySpawnData(s_eTeleportEntryDirection);
             }
 
             s_teleportationData = new WorldTeleportationData(spawnData.tPlayer1Spawn.position, spawnData.tPlayer1CompanionSpawn.position, spawnData.tPlayer2Spawn.position, spawnData.tPlayer2CompanionSpawn.position,
