@@ -127,7 +127,7 @@ namespace ELLEDEX.Hub
             UnitySceneManager.OnSceneOperationsFinished -= OnSceneOperationsFinishedDuringHubInit;
             // ActiveHubArea must have been set by the start scene's HubArea.Awake before this
             // runs.
-            MonoBehaviourSingleton<EntityPossessionManager>.Instance.TeleportPlayersNoTransition(new WorldTeleportationData((ActiveHubArea.DefaultSpawnData)));
+            MonoBehaviourSingleton<EntityPossessionManager>.Instance.TeleportPlayersNoTransition(new WorldTeleportationData(ActiveHubArea.DefaultSpawnData));
 
             void FinishHubInitialization()
             {
