@@ -289,11 +289,11 @@ internal sealed class DesktopHomeView : UserControl
             };
             // The transparent background makes the padded area hit-testable, so the click target
             // is taller than the 4-pixel dot.
-            Border target2 = new() { Background = Brushes.Transparent, Padding = new Thickness(0, 8, 0, 8), Child = dot, Cursor = System.Windows.Input.Cursors.Hand };
+            Border dotHitArea = new() { Background = Brushes.Transparent, Padding = new Thickness(0, 8, 0, 8), Child = dot, Cursor = System.Windows.Input.Cursors.Hand };
             // Clicking jumps to that slide and restarts the timer, giving a full interval before
             // the next automatic advance.
-            target2.MouseLeftButtonUp += (_, _) => { ShowHeroNews(target); _heroTimer.Stop(); _heroTimer.Start(); };
-            _heroDots.Children.Add(target2);
+            dotHitArea.MouseLeftButtonUp += (_, _) => { ShowHeroNews(target); _heroTimer.Stop(); _heroTimer.Start(); };
+            _heroDots.Children.Add(dotHitArea);
         }
     }
 
