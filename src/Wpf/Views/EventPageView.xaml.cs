@@ -145,10 +145,10 @@ public partial class EventPageView
 			return null;
 		// A trailing slash on the base is trimmed so "base/" and "base" build the same address,
 		// and the code is escaped, e.g. "a b" becomes "a%20b".
-		var base_ = _portalUrl.Invoke();
-		return string.IsNullOrEmpty(base_)
+		var baseUrl = _portalUrl.Invoke();
+		return string.IsNullOrEmpty(baseUrl)
 			? null
-			: base_.TrimEnd('/') + "/account/events/" + Uri.EscapeDataString(summary.Code);
+			: baseUrl.TrimEnd('/') + "/account/events/" + Uri.EscapeDataString(summary.Code);
 	}
 
 	// Scales the page with the window: the column grows up to MaxColumn and the
