@@ -663,7 +663,7 @@ public partial class EventPageView
 	// prize highlights the place, mine tints the row; prizeCol adds the prize column.
 	private UIElement TopRow(string place, string name, string value, bool header = false, bool prize = false, bool mine = false, string? prizeCol = null)
 	{
-		var grid = new Grid { Margin = new Thickness(0, header ? 0 : 0, 0, 2) };
+		var grid = new Grid { Margin = new Thickness(0, 0, 0, 2) };
 		// Column widths: 70 for the place, star for the name, 120 for the optional prize, 140 for
 		// the score, which moves to column 3 when the prize column exists.
 		grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(70) });
