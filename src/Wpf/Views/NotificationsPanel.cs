@@ -81,13 +81,13 @@ internal static class NotificationsPanel
         // remaining width.
         DockPanel.SetDock(version, Dock.Right);
         footer.Children.Add(version);
-        var about_ = new Button
+        var aboutButton = new Button
         {
             Content = l("О приложении", "About", "关于"),
             Style = MenuItemStyle,
         };
-        about_.Click += (_, _) => about();
-        footer.Children.Add(about_);
+        aboutButton.Click += (_, _) => about();
+        footer.Children.Add(aboutButton);
         body.Children.Add(footer);
     }
 
