@@ -95,14 +95,14 @@ internal static class NotificationsPanel
     {
         var line1 = new StackPanel { Orientation = Orientation.Horizontal };
         // Tag text is black for patch review and patch comment kinds and white for all others.
-        bool wide = n.Kind is HubNotificationKind.PatchReview or HubNotificationKind.PatchComment;
+        bool darkTagText = n.Kind is HubNotificationKind.PatchReview or HubNotificationKind.PatchComment;
         line1.Children.Add(new Border
         {
             Background = Freeze(n.TagColor),
             CornerRadius = new(3),
             Padding = new(5, 1, 5, 2),
             Child = Text(n.Tag, 9.5,
-                wide ? Brushes.Black : Brushes.White, FontWeights.Bold, new(0)),
+                darkTagText ? Brushes.Black : Brushes.White, FontWeights.Bold, new(0)),
         });
         // The age label is left out entirely when FormatTime returns an empty string.
         var ago = n.FormatTime(locale);
