@@ -100,8 +100,8 @@ public partial class NavRailView : UserControl
                 // Wide icons get a shorter, wider frame. For example, a 200×50 bitmap has aspect
                 // 4.0 > 1.4, giving height 34 and width min(80, 136) = 80, while a square icon
                 // gets 40×40. Sources that aren't bitmaps count as aspect 1.
-                double aspect = icon is BitmapSource wide && wide.PixelHeight > 0
-                    ? (double)wide.PixelWidth / wide.PixelHeight : 1;
+                double aspect = icon is BitmapSource bitmap && bitmap.PixelHeight > 0
+                    ? (double)bitmap.PixelWidth / bitmap.PixelHeight : 1;
                 content.Children.Add(DesktopUi.Smooth(new Image
                 {
                     Tag = "icon",
