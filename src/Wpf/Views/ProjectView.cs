@@ -581,7 +581,7 @@ public partial class ProjectView : UserControl
             Grid.SetRow(key, r);
             clientInfo.Children.Add(key);
             var val = DesktopUi.Text(lines[r].Value, 13.5, Brushes.White, true);
-            ((TextBlock)val).TextAlignment = TextAlignment.Right;
+            val.TextAlignment = TextAlignment.Right;
             val.Margin = new Thickness(0, 0, 0, 10);
             Grid.SetRow(val, r);
             Grid.SetColumn(val, 1);
