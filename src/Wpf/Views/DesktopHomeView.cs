@@ -499,7 +499,7 @@ internal sealed class DesktopHomeView : UserControl
     private void RenderFooter()
     {
         // Static caption docked left; the icon panel fills the remaining space and aligns right.
-        TextBlock copy = DesktopUi.Text("Dalratro Hub 1.0.39  ·  © Altezo", 12, DesktopUi.Muted);
+        TextBlock copy = DesktopUi.Text("Dalratro Hub " + HubVersion.Current + "  ·  © Altezo", 12, DesktopUi.Muted);
         DockPanel footer = new() { Margin = new Thickness(0, 36, 0, 0) };
         copy.VerticalAlignment = System.Windows.VerticalAlignment.Center;
         DockPanel.SetDock(copy, Dock.Left);

@@ -45,7 +45,7 @@ public partial class NavRailView : UserControl
     public NavRailView()
     {
         InitializeComponent();
-        VersionLabel.Text = "Dalratro Hub 1.0.39";
+        VersionLabel.Text = "Dalratro Hub " + HubVersion.Current;
         SearchBox.TextChanged += (_, _) =>
         {
             foreach (var (_, button) in _buttons)

@@ -75,7 +75,7 @@ internal static class NotificationsPanel
 
         body.Children.Add(Separator());
         var footer = new DockPanel { Margin = new(0, 4, 0, 0) };
-        var version = Text("v1.0.39", 11, Secondary, FontWeights.Normal, new(0, 0, 12, 0));
+        var version = Text("v" + HubVersion.Current, 11, Secondary, FontWeights.Normal, new(0, 0, 12, 0));
         version.VerticalAlignment = VerticalAlignment.Center;
         // The version is docked right and added first, so the About button, added last, fills the
         // remaining width.
