@@ -261,14 +261,13 @@ namespace Hub.Wpf.Views
                 DockPanel.SetDock(transfer, Dock.Right);
                 row.Children.Insert(0, transfer);
             }
-            var frame = new Border
+            return new Border
             {
                 Padding = new Thickness(10, 6, 10, 6), MinHeight = 38,
                 CornerRadius = new CornerRadius(6),
                 Background = CurrencyUi.Brush("#0AFFFFFF"), BorderBrush = CurrencyUi.Brush("#14FFFFFF"), BorderThickness = new Thickness(1),
                 Child = row
             };
-            return frame;
         }
 
         /// <summary>
