@@ -650,10 +650,10 @@ public partial class StoreView : UserControl
             : L("Останется в «Инвентаре» — отправите позже", "Stays in the Inventory — send it later", "保留在“背包”中，稍后发送");
 
         // Every control of the drawer is disabled while a purchase is in flight.
-        var locked = !_busy;
+        var editable = !_busy;
         CurrencyPanel.IsEnabled = ServerPanel.IsEnabled = QuantityBox.IsEnabled = QtyMinus.IsEnabled =
-            QtyPlus.IsEnabled = SendNowSwitch.IsEnabled = locked;
-        DrawerClose.IsEnabled = locked;
+            QtyPlus.IsEnabled = SendNowSwitch.IsEnabled = editable;
+        DrawerClose.IsEnabled = editable;
 
         var option = CurrentPrice;
         if (option is not { } priceOption || Quantity is not { } quantity)
