@@ -10,7 +10,6 @@
 using System.IO;
 using System.Threading;
 using System.Windows;
-using System.Windows.Media.Imaging;
 using Hub.Wpf.Views;
 
 namespace Hub.Wpf;
@@ -52,7 +51,7 @@ public partial class App : Application
                 FindResource("UiFontFamily");
                 // Exit code 42 only when the logo decodes wider than one pixel and the display
                 // font has typefaces. Any other result or any exception gives 1.
-                exitCode = ((BitmapSource)DesktopUi.Art("logo.png")).PixelWidth > 1
+                exitCode = DesktopUi.Art("logo.png").PixelWidth > 1
                     && GameTheme.DisplayFont.GetTypefaces().Count > 0 ? 42 : 1;
             }
             catch (Exception) { exitCode = 1; }
