@@ -156,7 +156,7 @@ namespace Hub.Wpf
             if (p.Key != "ChibiReborn") return p.IconImage;
             if (!HubContent.FromSite(p.Key))
             {
-                return new CroppedBitmap((BitmapSource)Views.DesktopUi.Art("Reborn/logo.png"), new Int32Rect(36, 92, 1680, 720));
+                return new CroppedBitmap(Views.DesktopUi.Art("Reborn/logo.png"), new Int32Rect(36, 92, 1680, 720));
             }
             return HubContent.Art(p.Key, "logo") ?? p.IconImage;
         }
