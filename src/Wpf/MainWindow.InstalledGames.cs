@@ -69,7 +69,7 @@ public partial class MainWindow : Window
             // The game may need a newer Hub than this one.
             if (!string.IsNullOrEmpty(catalog.MinHubVersion)
                 && System.Version.TryParse(catalog.MinHubVersion, out var needed)
-                && Version.TryParse("1.0.39", out var hub)
+                && Version.TryParse(HubVersion.Current, out var hub)
                 && hub < needed)
             {
                 // Reached only when the requirement parsed and is newer than the built-in launcher
