@@ -543,7 +543,7 @@ namespace  Hub.Wpf
         readonly Dictionary<string, DateTime> _accessFetchedAt = new();
         readonly Dictionary<string, DateTime> _revalidatedAt = new();
         readonly Dictionary<string, GameWalletPanel> _wallets = new();
-        readonly Dictionary<string, Task<(DalratroAuthClient.Tokens tokens, bool definitive)>> _refreshes = new();
+        readonly Dictionary<string, Task<(DalratroAuthClient.Tokens tokens, bool transport)>> _refreshes = new();
         // (button, base url)
         readonly List<(WpfButton button, string url)> _socialButtons = new();
 
