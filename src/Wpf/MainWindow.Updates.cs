@@ -544,8 +544,8 @@ namespace  Hub.Wpf
         readonly Dictionary<string, DateTime> _revalidatedAt = new();
         readonly Dictionary<string, GameWalletPanel> _wallets = new();
         readonly Dictionary<string, Task<(DalratroAuthClient.Tokens tokens, bool transport)>> _refreshes = new();
-        // (button, base url)
-        readonly List<(WpfButton button, string url)> _socialButtons = new();
+        // (button, social link key)
+        readonly List<(WpfButton button, string key)> _socialButtons = new();
 
         /// <summary>
         /// InitializeComponent must run before any named element is touched. The corner and
