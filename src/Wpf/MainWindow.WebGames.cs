@@ -140,9 +140,9 @@ namespace Hub.Wpf
             }
 
             // This window gets null for cookies, so the page opens with no session.
-            var unsafeWindow = new GameWebViewWindow(info.Title, uri.AbsoluteUri, null, GameWindowIcon(info.Key), GameWindowAppId(info.Key));
-            TrackWindowPlaytime(info.Key, unsafeWindow);
-            unsafeWindow.Show();
+            var plainWindow = new GameWebViewWindow(info.Title, uri.AbsoluteUri, null, GameWindowIcon(info.Key), GameWindowAppId(info.Key));
+            TrackWindowPlaytime(info.Key, plainWindow);
+            plainWindow.Show();
             setStatus("");
         }
 
