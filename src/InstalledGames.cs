@@ -431,15 +431,14 @@ internal static class InstalledGames
 			Directory.Move(adopted, aside);
 			Directory.Move(partial, adopted);
 			Directory.Delete(aside, true);
-			if (state.Current != manifest.ReleaseId) { state.Previous = state.Current; state.Current = manifest.ReleaseId; state.PendingReady = true; }
 		}
 		else
 		{
 			Directory.Move(partial, adopted);
-			// Installing REL-0042 over REL-0041 sets Previous to REL-0041 and Current to REL-0042.
-			// PendingReady lets the first start choose MarkReady or RollBack.
-			if (state.Current != manifest.ReleaseId) { state.Previous = state.Current; state.Current = manifest.ReleaseId; state.PendingReady = true; }
 		}
+		// Installing REL-0042 over REL-0041 sets Previous to REL-0041 and Current to REL-0042.
+		// PendingReady lets the first start choose MarkReady or RollBack.
+		if (state.Current != manifest.ReleaseId) { state.Previous = state.Current; state.Current = manifest.ReleaseId; state.PendingReady = true; }
 		// A release that installs successfully is removed from the local ban list.
 		state.Bad.Remove(manifest.ReleaseId);
 		SaveState(dir, state);
